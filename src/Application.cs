@@ -95,7 +95,7 @@ namespace BriveNix {
         /// <summary>
         /// Scales a 96-DPI size to the current DPI and rounds it, so at 120 DPI 23 becomes 29.
         /// </summary>
-        private int Dpi(int value) { return (int)Math.Round(value * DeviceDpi / 96d); }
+        private int Dpi(int value) { return (int)Math.Round(value * DisplayDpi.Of(this) / 96d); }
     }
 
     internal sealed class ImageDropZone : Panel {
@@ -125,7 +125,7 @@ namespace BriveNix {
             Controls.Add(pickFolder);
         }
 
-        private int Dpi(int value) { return (int)Math.Round(value * DeviceDpi / 96d); }
+        private int Dpi(int value) { return (int)Math.Round(value * DisplayDpi.Of(this) / 96d); }
         private Rectangle CardBounds() {
             // The card is at most 332 wide and 15 narrower per side than the panel, with at least
             // 1 pixel. It is centred, raised 18 above centre, and kept at least 8 from the top.

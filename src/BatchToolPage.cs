@@ -313,7 +313,7 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
  Control BuildPdfOperations(){var panel=Grid(1,3);panel.Tag=Theme.Role.Surface;panel.Padding=new Padding(8);panel.Margin=new Padding(0,0,8,0);panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));panel.RowStyles.Add(new RowStyle(SizeType.Absolute,42));panel.RowStyles.Add(new RowStyle(SizeType.Absolute,42));panel.RowStyles.Add(new RowStyle(SizeType.Percent,100));
      // Button 0 is the watermark operation and button 1 is page export to images.
      // ApplyPdfOperation relies on these positions.
-     for(int i=0;i<pdfOperationButtons.Length;i++){bool watermark=i==0;var button=new WorkspaceMenuButton(watermark?"PDF 水印":"PDF 转图片",watermark?WorkspaceIcon.Layers:WorkspaceIcon.Widgets,true){Dock=DockStyle.Fill,Margin=new Padding(0,0,0,5)};
+     for(int i=0;i<pdfOperationButtons.Length;i++){bool watermark=i==0;var button=new WorkspaceMenuButton(watermark?"PDF 水印":"PDF 转图片",watermark?WorkspaceIcon.Stack:WorkspaceIcon.Document,true){Dock=DockStyle.Fill,Margin=new Padding(0,0,0,5)};
          // A click is ignored while busy. It leaves the results view first, then applies the
          // operation and saves it as "pdf.watermark".
          button.Click+=(_,_)=>{if(IsBusy)return;if(results.Visible)ContinueEditing();ApplyPdfOperation(watermark);settings.Set("pdf.watermark",watermark);};pdfOperationButtons[i]=button;panel.Controls.Add(button,0,i);}return panel;}
@@ -428,7 +428,7 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
  /// <summary>
  /// Scales a 96-DPI pixel value to the control's DPI. For example, 30 at 144 DPI gives 45.
  /// </summary>
- int ScaleX(int value)=>(int)Math.Round(value*DeviceDpi/96.0);
+ int ScaleX(int value)=>(int)Math.Round(value*DisplayDpi.Of(this)/96.0);
  static TableLayoutPanel Grid(int columns,int rows)=>new TableLayoutPanel{Dock=DockStyle.Fill,Margin=Padding.Empty,ColumnCount=columns,RowCount=rows};
  /// <summary>
  /// The rows are added in the order the ModeRow, NoticeRow and PresetsRow constants assume.

@@ -88,7 +88,7 @@ namespace BriveNix
         /// Records the role in Tag so that RefreshButton and Apply can later recover whether the
         /// button is primary, then paints it once with the current theme.
         /// </summary>
-        internal static Button Button(string label, bool primary, int width, bool marksSelection = false)
+        internal static Button Button(string label, bool primary = false, int width = 0, bool marksSelection = false)
         {
             Button button = new WorkspaceActionButton
             {
@@ -101,6 +101,8 @@ namespace BriveNix
                 Margin = new Padding(0, 3, 8, 3),
                 Tag = primary ? Role.Primary : Role.Secondary
             };
+            // Without a width the button sizes itself to its text.
+            if (width == 0) button.AutoSize = true;
             PaintButton(button, primary);
             return button;
         }
@@ -348,11 +350,11 @@ namespace BriveNix
             // The threshold is 1120 logical pixels, scaled with integer division. At 144 DPI it is
             // 1120*144/96 = 1680 px. The rail then becomes 77 or 153 logical pixels, scaled with
             // float division: expanded at 144 DPI it is 229.5.
-            bool shouldCollapse = ClientSize.Width < 1120 * DeviceDpi / 96;
+            bool shouldCollapse = ClientSize.Width < 1120 * DisplayDpi.Of(this) / 96;
             if (collapsed == shouldCollapse) return;
             collapsed = shouldCollapse;
             SuspendLayout();
-            ColumnStyles[0].Width = (shouldCollapse ? 77 : 153) * DeviceDpi / 96f;
+            ColumnStyles[0].Width = (shouldCollapse ? 77 : 153) * DisplayDpi.Of(this) / 96f;
             // Tooltips and AccessibleName keep the full titles whichever label is shown.
             for (int index = 0; index < links.Length; index++) links[index].Text = shouldCollapse ? compact[index] : titles[index];
             ResumeLayout(true);

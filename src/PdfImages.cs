@@ -78,8 +78,8 @@ namespace BriveNix {
                 } catch(OperationCanceledException) {
                     report.Cancelled=true;
                     // A file cancelled partway through counts as Written if any page reached disk,
-                    // and as Skipped otherwise.
-                    item.Place=item.Pages>0?BatchPlace.Written:BatchPlace.Skipped;
+                    // and as Unchanged otherwise.
+                    item.Place=item.Pages>0?BatchPlace.Written:BatchPlace.Unchanged;
                     item.Message="已取消，导出 "+item.Pages+" 页";
                     break;
                 } catch(Exception ex) { item.Message=ex.Message; report.Errors.Add(name+"  "+ex.Message); }
@@ -130,13 +130,13 @@ namespace BriveNix {
             readonly MethodInfo asAction;
             readonly MethodInfo asStream;
             public WindowsPdf(){
-                var extensions=typeof(WindowsRuntimeSystemExtensions).GetMethods().Where(m=>m.Name=="AsTask").ToArray();
+                var extensions=Type.GetType("System.WindowsRuntimeSystemExtensions, System.Runtime.WindowsRuntime, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089",true).GetMethods().Where(m=>m.Name=="AsTask").ToArray();
                 // Selects AsTask(IAsyncOperation<T>, CancellationToken) for awaiting results and
                 // AsTask(IAsyncAction, CancellationToken) for rendering. First throws if either
                 // overload is missing, which Run reports as the renderer being unavailable.
                 asOperation=extensions.First(m=>m.IsGenericMethod && m.GetGenericArguments().Length==1&&m.GetParameters().Length==2&&m.GetParameters()[0].ParameterType.Name.StartsWith("IAsyncOperation",StringComparison.Ordinal)&&m.GetParameters()[1].ParameterType==typeof(CancellationToken));
                 asAction=extensions.First(m=>!m.IsGenericMethod&&m.GetParameters().Length==2&&m.GetParameters()[0].ParameterType.Name=="IAsyncAction"&&m.GetParameters()[1].ParameterType==typeof(CancellationToken));
-                asStream=typeof(WindowsRuntimeStreamExtensions).GetMethods().First(m=>m.Name=="AsStreamForRead"&&m.GetParameters().Length==1);
+                asStream=Type.GetType("System.IO.WindowsRuntimeStreamExtensions, System.Runtime.WindowsRuntime, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089",true).GetMethods().First(m=>m.Name=="AsStreamForRead"&&m.GetParameters().Length==1);
             }
             public object Open(string path,CancellationToken token) {
                 // StorageFile needs an absolute path. The file is resolved first and then loaded,

@@ -26,6 +26,23 @@ namespace BriveNix
         internal Workbench(string initialPath, string preferenceFile = null, StartupRegistration startup = null, AccountAccess access = null, bool launchHidden = false)
         {
             this.launchHidden = launchHidden;
+            // The LORVOFEN page's own controls, timers and helpers; the builders below lay them out.
+            original = new Preview(false); paths = new Preview(true);
+            sourceName = new Label(); fileInfo = new Label(); sourceInfo = new Label(); pathInfo = new Label(); status = new Label();
+            enhanceDetails = new ThemeCheckBox("增强细节"); locked = new ThemeCheckBox("锁定比例");
+            overlay = new ThemeCheckBox("叠加原图"); showEnhanced = new ThemeCheckBox("显示增强图");
+            tracePreset = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+            width = Theme.Number(1, 1000, 100, 2); height = Theme.Number(1, 1000, 100, 2);
+            open = Theme.Button("导入图片", true, 104); savePng = Theme.Button("保存增强图", false, 112);
+            export = Theme.Button("导出 LORVOFEN", false, 136); copyPrompt = Theme.Button("复制 AI 提示词", false, 128);
+            compare = Theme.Button("图像对照", true, 100); finish = Theme.Button("成品预览", false, 100);
+            fit = Theme.Button("适应窗口", false, 100);
+            delete = Theme.Button("删除轮廓", false, 96); undo = Theme.Button("撤销删除", false, 96);
+            debounce = new System.Windows.Forms.Timer { Interval = 250 };
+            preferencesTimer = new System.Windows.Forms.Timer { Interval = 800 };
+            activationTimer = new System.Windows.Forms.Timer { Interval = 250 };
+            updateTimer = new System.Windows.Forms.Timer();
+            windowHotkey = new WindowHotkey(); batchJob = new BatchJob(); device = DeviceProfile.Load();
             // Without an explicit file, preferences live in an ini file beside the executable, in
             // AppDomain.BaseDirectory.
             settingsPath = preferenceFile
@@ -43,6 +60,7 @@ namespace BriveNix
             // palette, and Theme.Text and every later builder read the palette.
             settings = WorkbenchSettings.Load(settingsPath);
             Theme.Use(WorkbenchSettings.IsDark(settings.Appearance));
+            Theme.UseUiScale(settings.ReadInt("ui_scale", 1, 0, 2));
             Text = WorkbenchName;
             Font = new Font("Microsoft YaHei UI", 10f);
             ForeColor = Theme.Text;
@@ -169,7 +187,7 @@ namespace BriveNix
             navigation = new ToolNavigation(imagesPage, pdfPage, shell,
                 settingsPage, LocalTest || accountAccess.Allowed
                     ? initial
-                    : ToolPage.Account);
+                    : ToolPage.Settings);
             // Every page but Settings is remembered as last_tool, matching the start-up rule that
             // never reopens Settings.
             navigation.PageChanged += delegate(ToolPage page)

@@ -231,7 +231,7 @@ namespace BriveNix
             // The stored width is scaled from 96 DPI; for example, a SidebarWidth of 300 at 144
             // DPI gives 450 px. Setting 0 while the finish view is shown gives the previews the
             // full width, and suspending layout makes both changes land in one pass.
-            stageContent.ColumnStyles[1].Width = showingFinish ? 0 : (float)Math.Round(SidebarWidth * DeviceDpi / 96.0);
+            stageContent.ColumnStyles[1].Width = showingFinish ? 0 : (float)Math.Round(SidebarWidth * DisplayDpi.Of(this) / 96.0);
             stageContent.ResumeLayout(true);
         }
 
@@ -381,61 +381,6 @@ namespace BriveNix
             }
         }
 
-        async Task LoadImage(string path)
-        {
-            // Each call takes a new generation number; later steps compare it with loadGeneration
-            // to find out whether a newer load has started since.
-            int generation = Interlocked.Increment(ref loadGeneration);
-            loading = true;
-            // Clearing tracePending and cancelling the running trace keep a trace of the previous
-            // image from starting or finishing against the reset state.
-            tracePending = false;
-            if (tracing != null) tracing.Cancel();
-            original.Reset();
-            paths.Reset();
-            // The old rasters are disposed before the fields are nulled, so their bitmaps are not
-            // left waiting for finalisation.
-            if (enhanced != null) enhanced.Dispose();
-            if (raster != null) raster.Dispose();
-            enhanced = null;
-            raster = null;
-            currentPath = null;
-            ClearTrace();
-            width.Value = 0; height.Value = 0;
-            pathInfo.Text = "";
-            ShowCurrentOperation();
-            RefreshImageLayer();
-            try
-            {
-                // Decoding runs on a worker thread; if another LoadImage started meanwhile, this
-                // result is disposed and dropped, and the newer load owns the fields.
-                Raster loaded = await Task.Run(() => Raster.Open(path)); if (generation != loadGeneration) { loaded.Dispose(); return; }
-                raster = loaded; currentPath = path; tracePending = true;
-                // Rotation and mirroring return to neutral for each new image.
-                angle.Value = 0; mirrorX.Checked = mirrorY.Checked = false;
-                RefreshImageLayer(); RefreshActions(); QueueTrace();
-            }
-            catch (Exception ex)
-            {
-                // On failure raster stays null, so the tools remain in their no-image state and
-                // the message goes to the status line.
-                tracePending = false;
-                ShowStatus(MessageText(ex));
-                RefreshImageLayer(); RefreshActions();
-            }
-            finally
-            {
-                // Only the newest load clears loading. Example: load A takes generation 1 and load
-                // B generation 2; when A finishes, it sees 2 ≠ 1 and leaves loading set until B's
-                // own finally runs.
-                if (generation == loadGeneration)
-                {
-                    loading = false;
-                    RefreshImageLayer();
-                    RefreshActions();
-                }
-            }
-        }
 
         // The enhanced image replaces only the preview input; file dimensions and LORVOFEN scale are unchanged.
         // 中文：增强图像仅替换预览输入；文件尺寸和 LORVOFEN 缩放
@@ -551,61 +496,6 @@ namespace BriveNix
             finally { if (tracePending) QueueTrace(); RefreshActions(); }
         }
 
-        // Geometry controls never invalidate the trace; only image-detail controls do.
-        // 中文：几何控制永远不会使差异轨迹失效；只有图像细节控制才会。
-        async Task Rebuild()
-        {
-            Raster enhancement = CurrentEnhancement;
-            // Returning with tracePending still set makes StartQueuedTrace's finally call
-            // QueueTrace again, so the wait repeats each debounce cycle until an enhancement
-            // exists.
-            if (enhanceDetails.Checked && enhancement == null) { tracePending = true; return; }
-            Raster input = enhancement ?? raster;
-            if (input == null) { tracePending = false; return; }
-            tracePending = false;
-            ShowCurrentOperation();
-            // The token source is stored in tracing, and its identity is what the later checks use
-            // to tell whether this run is still the current one.
-            CancellationTokenSource cancel = new CancellationTokenSource();
-            tracing = cancel;
-            CancellationToken token = cancel.Token;
-            try
-            {
-                // The cancellable 120 ms delay lets a quick follow-up edit cancel this run before
-                // any tracing work starts.
-                await Task.Delay(120, token);
-                // Parameters are read from the controls on the UI thread before the work moves to
-                // a worker thread.
-                TraceParameters traceOptions = input.TraceParameters(tracePreset.SelectedIndex, (float)smooth.Value, (int)despeckle.Value, (int)denoise.Value, (int)alphaThreshold.Value, (int)invertThreshold.Value);
-                // The progress callback runs on the worker; it throws when cancelled to abort the
-                // trace and posts each progress report back to the UI thread.
-                TraceResult outlines = await Task.Run(() => Trace.Image(input.Bitmap, traceOptions, (progress, text) =>
-                {
-                    token.ThrowIfCancellationRequested();
-                    BeginInvoke(new Action(() => reporter.Show(progress, text)));
-                }, token));
-                // A user may start a later edit while an older trace is still finishing.
-                // 中文：用户可能在旧描摹仍在完成时开始后续编辑。
-                if (!ReferenceEquals(tracing, cancel) || cancel.IsCancellationRequested)
-                {
-                    // The result is dropped, so a slower older trace cannot overwrite a newer
-                    // state.
-                    return;
-                }
-                // RefreshActive builds active from the new result, with any deletions still in
-                // removed filtered out.
-                traced = outlines; traceReady = true; RefreshActive(); reporter.Finish();
-                status.Text = traced.Outlines.Count == 0 ? "没有达到面积阈值的轮廓。" : "差异轨迹已生成，可删除不需要的形状。";
-            }
-            catch (OperationCanceledException) { }
-            finally
-            {
-                // tracing is cleared only if it still points to this run, so a later run's token
-                // source is never lost; this run's token source is disposed either way.
-                if (ReferenceEquals(tracing, cancel)) tracing = null;
-                cancel.Dispose();
-            }
-        }
 
         void RefreshActive()
         {
@@ -727,7 +617,7 @@ namespace BriveNix
             }
             // Setting exporting before the await makes RefreshActions disable export and blocks a
             // second save from starting.
-            exporting = true; reporter.Show(0); RefreshActions();
+            exporting = true; RefreshActions();
             try
             {
                 // The result and sizes are captured on the UI thread, so edits made during the
@@ -745,7 +635,6 @@ namespace BriveNix
             finally
             {
                 exporting = false;
-                reporter.Finish();
                 CompleteSave();
             }
         }

@@ -287,7 +287,7 @@ namespace BriveNix
             };
             settingsPage.UpdateActionRequested += async delegate
             {
-                await ChooseUpdateAction();
+                await InstallUpdate();
             };
             settingsPage.AutoUpdateChanged += delegate(bool on)
             {
@@ -303,7 +303,7 @@ namespace BriveNix
             updateTimer.Tick += async delegate
             {
                 updateTimer.Stop();
-                await CheckForUpdate(true);
+                await ChooseUpdateAction();
             };
             LoadUpdatePreferences();
         }
@@ -346,208 +346,10 @@ namespace BriveNix
             updateTimer.Start();
         }
 
-        private async Task CheckForUpdate(bool automatic)
-        {
-            // An automatic check is skipped for accounts that cannot check for updates. Any check
-            // is skipped while another update step runs or work must finish first.
-            if (updateBusy || UpdateMustWait() ||
-                (automatic && !AccountCanCheckUpdates)) return;
-            updateBusy = true;
-            // Clearing the approval means that a version approved before this check cannot be
-            // installed by this check.
-            restartForUpdate = false;
-            approvedUpdateVersion = null;
-            ShowUpdate(automatic ? "正在自动检查更新…" :
-                (accountAccess.IsAdministrator ? "正在读取版本…" : "正在检查更新…"));
-            Cursor oldCursor = settingsPage.UpdateCheckCursor;
-            settingsPage.UpdateCheckCursor = Cursors.WaitCursor;
-            try
-            {
-                // Administrators read release records through LoadAdministratorVersions instead.
-                // The finally block below still runs after that path returns.
-                if (accountAccess.IsAdministrator)
-                {
-                    await LoadAdministratorVersions();
-                    return;
-                }
-                UpdateRelease release = await UpdateInstaller.CheckAsync(UpdateSite,
-                    updatePublicKey, updateLifetime.Token);
-                // Any staged release is verified again and passed through DownloadAsync to get a
-                // download object. When the site reports no release, that staged copy is offered
-                // for installation.
-                UpdateRelease currentStage = UpdateInstaller.ReadStaged(
-                    UpdateDirectory, updatePublicKey, UpdateSite, false);
-                UpdateDownload retained = currentStage == null ? null :
-                    await UpdateInstaller.DownloadAsync(currentStage, UpdateDirectory,
-                        UpdateSite, updateLifetime.Token);
-                if (release == null && retained != null)
-                {
-                    stagedUpdate = retained;
-                    availableUpdate = null;
-                    ShowUpdate(ReadyMessage(retained));
-                    return;
-                }
-                // The release's code version is compared with the running one; for example, equal
-                // values of 120 and 120 report that the workbench is up to date.
-                if (UpdateInstaller.CodeVersion(release.Version) <= UpdateRelease.CurrentVersion)
-                {
-                    ShowUpdate("当前已是最新版本。"); return;
-                }
-                availableUpdate = release;
-                // A newer release replaces the staged download, so the staged copy is removed.
-                retained?.Remove();
-                // When a stored result already exists it is shown instead of the new-version text,
-                // and no automatic download starts.
-                string alreadyOnDisk = UpdateInstaller.ReadResult(UpdateDirectory);
-                ShowUpdate(alreadyOnDisk ?? "发现新版本 v" + release.PublicVersion + "。");
-                if (automatic && alreadyOnDisk == null)
-                    await DownloadUpdate(null, null, release);
-            }
-            catch (Exception error) { ShowUpdate(UpdateError(error)); }
-            finally
-            {
-                // busy is cleared before TryInstallApprovedUpdate because that method only
-                // schedules a retry while updateBusy is set.
-                settingsPage.UpdateCheckCursor = oldCursor;
-                updateBusy = false;
-                TryInstallApprovedUpdate();
-            }
-        }
 
-        /// <summary>
-        /// Handles the settings-page action button. With nothing known it runs a check. When the
-        /// staged copy matches the offered version it asks for install approval; otherwise it
-        /// downloads.
-        /// </summary>
-        private async Task ChooseUpdateAction()
-        {
-            if (updateBusy) return;
-            UpdateRelease release = availableUpdate ?? stagedUpdate;
-            if (release == null) { await CheckForUpdate(false); return; }
-            if (stagedUpdate != null && stagedUpdate.Version == release.Version)
-                RequestAdministratorInstall(release);
-            else await DownloadUpdate(null, null, release);
-        }
 
-        private async Task LoadAdministratorVersions()
-        {
-            LocalWorkService lwv = new LocalWorkService();
-            CurrentVersionState sv;
-            try
-            {
-                sv = await lwv.CurrentAsync();
-                settingsPage.ShowAdministratorRelease(sv.DevelopmentVersion);
-                settingsPage.UpdateCheckEnabled = true;
-                // The action button is enabled only when the production release is approved. Any
-                // failure reading the records disables both buttons and stops here.
-                settingsPage.UpdateActionEnabled =
-                    sv.ProductionStatus == ReleaseSubmissionStatus.Approved;
-            }
-            catch
-            {
-                settingsPage.UpdateCheckEnabled = false;
-                settingsPage.UpdateActionEnabled = false;
-                ShowUpdate("无法读取版本记录。");
-                return;
-            }
-            // With no production release yet, a background read is started; it returns at once if
-            // updateBusy is still set.
-            if (sv.ProductionStatus == ReleaseSubmissionStatus.None)
-            {
-                ShowUpdate("正式通道尚未发布。");
-                LoadAdministratorVersionsInBackground();
-                return;
-            }
-            if (sv.ProductionStatus == ReleaseSubmissionStatus.Pending)
-            {
-                ShowUpdate($"正式 v{sv.ProductionPublicVersion} 正在审核。");
-                return;
-            }
-            if (sv.ProductionStatus == ReleaseSubmissionStatus.Rejected)
-            {
-                ShowUpdate($"正式 v{sv.ProductionPublicVersion} 未通过审核。");
-                return;
-            }
-            UpdateRelease release = await UpdateInstaller.CheckAsync(UpdateSite, updatePublicKey, updateLifetime.Token);
-            // This mirrors the CheckForUpdate path but reads the staged copy with the
-            // administrator argument set to true. It treats only an equal version as current, so
-            // an administrator can be offered an older release.
-            UpdateRelease currentStage = UpdateInstaller.ReadStaged(UpdateDirectory, updatePublicKey, UpdateSite, true);
-            UpdateDownload retained = currentStage == null ? null :
-                await UpdateInstaller.DownloadAsync(currentStage, UpdateDirectory, UpdateSite, updateLifetime.Token);
-            if (release == null && retained != null)
-            {
-                stagedUpdate = retained;
-                availableUpdate = null;
-                ShowUpdate(ReadyMessage(retained));
-                return;
-            }
-            if (release.Version == UpdateRelease.CurrentVersion)
-            {
-                ShowUpdate("当前正式版本已在工作台中。");
-                return;
-            }
-            availableUpdate = release;
-            retained?.Remove();
-            string alreadyOnDisk = UpdateInstaller.ReadResult(UpdateDirectory);
-            if (alreadyOnDisk != null) ShowUpdate(alreadyOnDisk);
-            else await ChooseAdministratorVersion();
-        }
 
-        /// <summary>
-        /// This is async void, so every failure must be handled here: any exception is reported
-        /// with the not-yet-published message. The release is compared by Code, unlike the Version
-        /// comparisons used elsewhere.
-        /// </summary>
-        private async void LoadAdministratorVersionsInBackground()
-        {
-            if (updateBusy) return;
-            updateBusy = true;
-            ShowUpdate("正在后台读取正式版本…");
-            Cursor oldCursor = settingsPage.UpdateCheckCursor;
-            settingsPage.UpdateCheckCursor = Cursors.WaitCursor;
-            try
-            {
-                UpdateRelease release = await UpdateInstaller.CheckAsync(
-                    UpdateSite, updatePublicKey, updateLifetime.Token);
-                UpdateRelease staged = UpdateInstaller.ReadStaged(
-                    UpdateDirectory, updatePublicKey, UpdateSite, true);
-                UpdateDownload retained = staged == null ? null :
-                    await UpdateInstaller.DownloadAsync(staged, UpdateDirectory,
-                        UpdateSite, updateLifetime.Token);
-                if (release == null && retained != null)
-                {
-                    stagedUpdate = retained;
-                    availableUpdate = null;
-                    ShowUpdate(ReadyMessage(retained));
-                    return;
-                }
-                if (release.Code <= UpdateRelease.CurrentCode)
-                {
-                    ShowUpdate("当前正式版本已在工作台中。");
-                    return;
-                }
-                availableUpdate = release;
-                retained?.Remove();
-                string alreadyOnDisk = UpdateInstaller.ReadResult(UpdateDirectory);
-                if (alreadyOnDisk != null) ShowUpdate(alreadyOnDisk);
-                else await ChooseAdministratorVersion();
-            }
-            catch { ShowUpdate("正式通道尚未发布。"); }
-            finally
-            {
-                settingsPage.UpdateCheckCursor = oldCursor;
-                updateBusy = false;
-                TryInstallApprovedUpdate();
-            }
-        }
 
-        private async Task ChooseAdministratorVersion()
-        {
-            // Returns without downloading while updateBusy is set.
-            if (updateBusy) return;
-            await DownloadUpdate(null, null, availableUpdate);
-        }
 
         private void RequestAdministratorInstall(UpdateRelease release)
         {
@@ -567,37 +369,6 @@ namespace BriveNix
             TryInstallApprovedUpdate();
         }
 
-        private async Task DownloadUpdate(UpdateDownload download, Uri site,
-            UpdateRelease release)
-        {
-            updateBusy = true; ShowUpdate("正在下载更新  0%");
-            try
-            {
-                // Progress is created here on the UI thread, so reports come back on it. Reports
-                // that arrive after the operation ends or the form closes are dropped, so they do
-                // not overwrite the final status. For example, a value of 42 shows the downloading
-                // text with 42%.
-                var progress = new Progress<int>(delegate(int value)
-                {
-                    if (updateBusy && !IsDisposed && !Disposing)
-                        ShowUpdate("正在下载更新  " + value + "%");
-                });
-                release.Site = site;
-                var retained = await UpdateInstaller.DownloadAsync(release,
-                    UpdateDirectory, UpdateSite, updateLifetime.Token, progress);
-                // Both fields point to the new download, so ShowUpdate switches the button to
-                // install.
-                stagedUpdate = retained;
-                availableUpdate = retained;
-                string status = ReadyMessage(retained) +
-                    (UpdateInstaller.ReplacementOnDisk(retained.DownloadDirectory)
-                        ? "" : "发布仍在处理中。");
-                ShowUpdate(status);
-                TryInstallApprovedUpdate();
-            }
-            catch (Exception error) { ShowUpdate(UpdateError(error)); }
-            finally { EndUpdateOperation(); }
-        }
 
         private string ReadyMessage(UpdateRelease release)
         {
@@ -685,45 +456,7 @@ namespace BriveNix
             updateTimer.Dispose(); updateLifetime.Cancel(); updateLifetime.Dispose();
         }
 
-        private async void VerifyAccess(object sender, EventArgs e)
-        {
-            // A hidden launch goes to the tray before the window size is applied and the image
-            // opens.
-            if (launchHidden) MinimizeToTray();
-            ApplyProfileWindowSize();
-            await OpenAuthenticatedImage();
-        }
 
-        private async void SubmitSignIn(string name, string secret)
-        {
-            // accountBusy rejects repeated submits until this attempt ends. Because the method is
-            // async void, every failure, including one after the session is stored, is shown in
-            // the login view.
-            if (accountBusy) return;
-            accountBusy = true;
-            AccountLoginView.ShowWorking("正在连接账号服务…");
-            try
-            {
-                ApiAccountSession session = await new ApiAccountService().SignInAsync(name,
-                    secret);
-                // The session is recorded and its token stored before the credentials are saved,
-                // the heartbeat starts and the image opens.
-                accountAccess.SignIn(session); AccountCredentials.AuthToken = session.Token;
-                accountCredentials.Save(name, secret,
-                    settings.AutoLogin, session.Account.Name);
-                ApplyProfileWindowSize();
-                accountHeartbeat.Start();
-                await OpenAuthenticatedImage();
-            }
-            catch (Exception error)
-            {
-                AccountLoginView.ShowMessage(Text(error), true);
-            }
-            finally
-            {
-                accountBusy = false;
-            }
-        }
 
         private void SetAutoLogin(bool enabled)
         {
@@ -731,23 +464,6 @@ namespace BriveNix
             SavePreferences();
         }
 
-        private async void SwitchAccount()
-        {
-            // The timers stop first, so no sync, heartbeat or export wait runs for the outgoing
-            // account.
-            accountSync.Stop();
-            accountHeartbeat.Stop();
-            exportWait.Stop();
-            WorkspaceDraftStore.ClearCurrent();
-            ClearAccountCredentials();
-            // Logout failures are ignored, so the local switch always completes and the token is
-            // cleared.
-            try { await accountAccess.Logout(); }
-            catch (Exception) { }
-            AccountCredentials.AuthToken = "";
-            accessGate.SelectedObject = accountView;
-            BeginImageLoad();
-        }
 
         private void ClearAccountCredentials()
         {

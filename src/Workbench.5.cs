@@ -32,7 +32,7 @@ namespace BriveNix
 
         private async void AccountSignOutAsync()
         {
-            await SignOut();
+            await SignOutAccount();
         }
 
         /// <summary>

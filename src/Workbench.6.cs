@@ -132,6 +132,7 @@ namespace BriveNix {
                     if (enhanced != null) enhanced.Dispose();
                     enhanced = null;
                     raster = image;
+                    loadGeneration++;
                     suggestedName = Path.GetFileNameWithoutExtension(path);
                     sourceName.Text = Path.GetFileName(path);
                     fileInfo.Text = string.Format("{0} × {1} px", image.OriginalSize.Width, image.OriginalSize.Height);
@@ -155,6 +156,13 @@ namespace BriveNix {
                 }
             }
         }
+        /// <summary>
+        /// Counted up by each load and each new enhancement, so a save dialog can tell that the
+        /// image it was opened for has been replaced.
+        /// </summary>
+        int loadGeneration, enhancementGeneration;
+        void ShowStatus(string text) { status.Text = text; }
+        static string MessageText(Exception problem) { return problem is ArgumentException || problem is OutOfMemoryException ? "文件可能损坏、格式不受支持或图片过大。" : problem.Message; }
         async void RunTraceQueue() {
             // Each pass clears traceReady, so the loop goes on only if traceReady is set again
             // during the rebuild.
@@ -200,6 +208,7 @@ namespace BriveNix {
                             }
                             if (enhanced != null) enhanced.Dispose();
                             enhanced = prepared;
+                            enhancementGeneration++;
                             RefreshImageLayer();
                         }
                         image = enhanced;

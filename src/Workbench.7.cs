@@ -51,9 +51,9 @@ internal sealed partial class Workbench {
 
     private async Task DownloadUpdate(UpdateDownload download, Uri site, UpdateRelease release) {
         ShowUpdate("正在下载更新…");
-        // A Progress created on the UI thread posts its reports back to that thread, so setting
-        // updateBar.Value from the callback is allowed.
-        Progress<int> progress = new Progress<int>(percent => updateBar.Value = percent);
+        // A Progress created on the UI thread posts its reports back to that thread, so the status
+        // can be shown from the callback.
+        Progress<int> progress = new Progress<int>(percent => ShowUpdate("正在下载更新  " + percent + "%"));
         await download.Fetch(site, release, UpdateDirectory, progress, updateLifetime.Token).ConfigureAwait(true);
         if (IsDisposed || Disposing) return;
         stagedUpdate = release; approvedUpdateVersion = release.Version; ShowUpdate("v" + release.PublicVersion + " 已下载并验证，准备安装。"); updateTimer.Interval = 1000; updateTimer.Start(); }

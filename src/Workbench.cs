@@ -28,7 +28,7 @@ namespace BriveNix {
         internal const string WorkbenchName = "PRITERIA";
         internal const string LocalTestAccountName = "测试"; internal const string LocalTestSuffix = "";
         private readonly AccountAccess accountAccess = new AccountAccess();
-        private readonly AccountCredentials accountCredentials = new AccountCredentials();
+        private readonly AccountCredentials accountCredentials;
         private readonly System.Windows.Forms.Timer accountReconnect = new System.Windows.Forms.Timer();
         private readonly System.Windows.Forms.Timer accountHeartbeat = new System.Windows.Forms.Timer();
         private readonly System.Windows.Forms.Timer accountSync = new System.Windows.Forms.Timer();
@@ -60,7 +60,7 @@ namespace BriveNix {
         /// Page to return to once tools unlock; SuspendAccountTools records the page that was open
         /// when tools locked.
         /// </summary>
-        private ToolPage accountLanding = ToolPage.Main;
+        private ToolPage accountLanding = ToolPage.Images;
         private bool legacyPendingLoaded;
         /// <summary>
         /// When true, every account check is bypassed: CanUseTools is always true and
@@ -109,27 +109,27 @@ namespace BriveNix {
             settingsPage.ForgetCredentialsRequested += () => { try { accountCredentials.Clear(); } catch (Exception) { UpdateAccountView("本机登录信息清除失败，请检查本地文件权限。"); } };
             settingsPage.RememberCredentialsChanged += remember => { try { if (!remember) accountCredentials.Clear(); } catch (Exception) { UpdateAccountView("本机登录信息保存失败，请检查本地文件权限。"); } };
             settingsPage.AdministrationRequested += OpenAccountManagement;
-            settingsPage.LogoutRequested += async () => await SignOut();
+            settingsPage.LogoutRequested += async () => await SignOutAccount();
             // One-shot: a tick is skipped, not queued, while an upload is still running or another
             // account operation holds accountBusy.
             accountSync.Tick += (s, args) => { accountSync.Stop(); if (profileSave.IsCompleted && !accountBusy) profileSave = SaveCloudProfile(); };
-            // Stops itself, refreshes the session, then confirms it with a heartbeat. An
-            // AccountAccessException locks the account. Any other failure keeps the stored
-            // session, leaves tools suspended and retries after 21000 ms.
+            // Stops itself and checks the session again. A rejected session locks the account. Any
+            // other failure keeps the stored session, leaves tools suspended and retries after
+            // 21000 ms.
             accountReconnect.Tick += async (s, args) => {
-                accountReconnect.Stop(); if (!accountAccess.HasRefreshToken || accountBusy) return; accountBusy=true;
-                try { UpdateAccountView("已重新接入，正在刷新用户信息…"); await accountAccess.Refresh(); await VerifyReconnectedSession(); }
-                catch (AccountAccessException error) { LockAccount(error.Message); }
-                catch (Exception) { SuspendAccountTools("已重新接入，但服务器暂时不可用。登录状态已保留。"); accountReconnect.Interval=21000; accountReconnect.Start(); }
-                finally { accountBusy=false; UpdateAccountView(CanUseTools? "已登录，工具按本机权限开放。" : "工具暂时锁定；用户状态核实后会自动开放。"); }
+                accountReconnect.Stop(); if (!accountAccess.Allowed || accountBusy) return;
+                UpdateAccountView("已重新接入，正在刷新用户信息…"); await CheckAccountSession();
+                if (!CanUseTools && accountAccess.Allowed && !IsDisposed) { accountReconnect.Interval=21000; accountReconnect.Start(); }
+                UpdateAccountView(CanUseTools? "已登录，工具按本机权限开放。" : "工具暂时锁定；用户状态核实后会自动开放。");
             };
+            accountHeartbeat.Interval = CheckInterval;
             accountHeartbeat.Tick += async (s, args) => {
                 // checkingSession is shared with VerifyReconnectedSession, so a heartbeat never
                 // overlaps a reconnect check.
                 if (accountBusy || checkingSession) return;
                 checkingSession=true;
-                try { await accountAccess.Heartbeat(); }
-                catch (AccountAccessException error) { LockAccount(error.Message); }
+                try { await accountAccess.CheckSession(accountLifetime.Token); }
+                catch (AccountRequestError error) when (error.Status == System.Net.HttpStatusCode.Unauthorized) { LockAccount("用户已停用或登录过期，请重新登录。"); }
                 catch (Exception) { /* A service or network interruption must not remove the local account or tools. */ }
                 finally { checkingSession=false; }
             };
@@ -159,57 +159,6 @@ namespace BriveNix {
             catch (Win32Exception) { UpdateAccountView("无法打开浏览器。管理地址：" + AccountManagementAddress); }
         }
         /// <summary>
-        /// accountBusy stays set across both the service sign-in and the profile merge. Service
-        /// rejections show their own message; any other failure shows a generic connection message.
-        /// </summary>
-        private async Task SignIn(string name, string secret) {
-            if (accountBusy) return; accountBusy = true; UpdateAccountView("正在向中央服务核实用户…");
-            try {
-                await accountAccess.SignIn(name, secret);
-                await CompleteAccountSignIn(name, secret);
-            }
-            catch (AccountAccessException error) { UpdateAccountView(error.Message); }
-            catch (Exception) { UpdateAccountView("服务器连接失败，请稍后重试。"); }
-            finally { accountBusy = false; }
-        }
-        private async Task ActivateAccount() {
-            if (accountBusy) return;
-            string name = settingsPage.ActivationName, code = settingsPage.ActivationCode, secret = settingsPage.ActivationSecret;
-            // All three fields are required, and they are checked before accountBusy is taken so
-            // an empty form cannot block other operations.
-            if (name.Length == 0 || code.Length == 0 || secret.Length == 0) { UpdateAccountView("请输入用户名、激活码和登录密码。"); return; }
-            accountBusy = true; UpdateAccountView("正在激活用户，并核实服务器上的权限…");
-            // The lifetime token is cancelled by DisposeAccount; a cancellation during disposal
-            // returns without touching the view, since the form is going away.
-            try { await accountAccess.Activate(name, code, secret, accountLifetime.Token); await CompleteAccountSignIn(name, secret); }
-            catch (OperationCanceledException) when (IsDisposed || Disposing) { return; }
-            catch (AccountAccessException error) { UpdateAccountView(error.Message); }
-            catch (Exception) { UpdateAccountView("服务器连接失败，请稍后重试。"); }
-            finally { accountBusy = false; }
-        }
-        /// <summary>
-        /// Steps run in order: verify, merge the profile, restore the image and window size, open
-        /// any launch image, then save preferences. Only when all of them succeed is
-        /// onlineConfirmed set and are tools unlocked. Any other failure locks the session and is
-        /// rethrown as AccountAccessException, so callers show one message.
-        /// </summary>
-        private async Task CompleteAccountSignIn(string name, string secret) {
-            try { await accountAccess.VerifyResume(); LoadCloudProfile(); LoadSavedImage(); ApplyProfileWindowSize(); await OpenAuthenticatedImage();
-                settings.AcceptCurrentWindowSizeAsPreferred(); SavePreferences();
-                onlineConfirmed=true;
-                // Credentials are stored only after full success, so a failed sign-in never
-                // replaces the saved ones.
-                if (settingsPage.RememberCredentials) accountCredentials.Write(name, secret);
-                SetAccountTools(true);
-                accountReconnect.Stop();
-                // Schedules one reconnect check a synchronization interval after sign-in.
-                accountReconnect.Interval=CloudSynchronizationInterval.Milliseconds(); accountReconnect.Start();
-                UpdateAccountView("已登录，用户信息和偏好设置已在线保存。");
-                navigation.Navigate(ToolPage.Settings);
-            } catch (Exception error) { if (error is AccountAccessException) throw; if (error is System.Threading.ThreadAbortException) throw;
-                accountAccess.Lock(); throw new AccountAccessException("登录状态未能完成确认，请重新登录。"); }
-        }
-        /// <summary>
         /// Cloud values win, local values fill only keys the cloud lacks and only for the same
         /// owner (case-insensitive), then the pending file removes and overrides. Example: cloud
         /// {a=1}, local {a=2,b=3}, pending {c=4, remove b} gives {a=1,c=4}.
@@ -227,11 +176,6 @@ namespace BriveNix {
             pendingAvatar = pending==null?null:pending.avatar; settings.ApplyCloudSettings(effective); settings.ClearLegacyOwner();
         }
         /// <summary>
-        /// Clears imageOnLaunch before awaiting, so a later Shown or sign-in does not open the same
-        /// image again.
-        /// </summary>
-        private async Task OpenAuthenticatedImage() { if (imageOnLaunch==null) return; string input=imageOnLaunch; imageOnLaunch=null; await OpenInput(input); navigation.Navigate(accountLanding); }
-        /// <summary>
         /// Restarting the timer debounces: each change pushes the upload back by a full interval.
         /// </summary>
         private void ScheduleAccountSync() { if (LocalTest || !accountAccess.Allowed || accountBusy || IsDisposed || Disposing) return; accountSync.Stop(); accountSync.Start(); }
@@ -242,14 +186,13 @@ namespace BriveNix {
         /// </summary>
         private async Task SaveCloudProfile() {
             var current=settings.CloudSettings(); var delta=PendingChanges(current);
-            try { await accountAccess.SaveProfile(delta.settings, delta.remove, delta.avatar);
+            try { await accountAccess.Patch(new Dictionary<string, object> { { "settings", delta.settings }, { "remove", delta.remove }, { "avatar", delta.avatar } }, accountLifetime.Token);
                 cloudBaseline = current; settings.ClearDevicePaths(); settings.Rebind(accountAccess.Profile.username);
-                // The cleared-avatar marker is not kept as pending, so a cleared avatar is not
-                // sent again.
-                pendingAvatar = delta.avatar==SettingAvatar.AvatarCleared?null:delta.avatar;
+                // An avatar that was sent is no longer pending; one picked during the upload stays.
+                if (pendingAvatar==delta.avatar) pendingAvatar = null;
                 RemoveLegacyPending();
             }
-            catch (AccountAccessException error) { UpdateAccountView("本机偏好已保存；云端将在恢复连接后自动补同步。" + (delta.avatar==null ? "" : "不含新头像。")); if (error.Message.Contains("头像")) { settings.RemoveAvatar(); AccountAvatarCache.ClearCache(); } SavePendingProfile(current, delta.avatar); legacyPendingLoaded=false; }
+            catch (AccountRequestError) { UpdateAccountView("本机偏好已保存；云端将在恢复连接后自动补同步。" + (delta.avatar==null ? "" : "不含新头像。")); SavePendingProfile(current, delta.avatar); legacyPendingLoaded=false; }
             catch (Exception) { SavePendingProfile(current, delta.avatar); legacyPendingLoaded=false; }
         }
         /// <summary>
@@ -277,6 +220,7 @@ namespace BriveNix {
         /// <summary>
         /// Delete failures are ignored; the file stays and is merged again at the next sign-in.
         /// </summary>
+        private void SavePendingProfile(Dictionary<string,string> current, string avatar) { try { var delta=PendingChanges(current); delta.settings=current; delta.avatar=avatar; File.WriteAllText(PendingProfilePath(), new JavaScriptSerializer().Serialize(delta)); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
         private void RemoveLegacyPending() { try { File.Delete(PendingProfilePath()); legacyPendingLoaded=false; } catch (IOException) { } catch (UnauthorizedAccessException) { } }
         private void AccountNetworkAvailabilityChanged(object sender, NetworkAvailabilityEventArgs args) { QueueReconnect(args.IsAvailable); }
         private void AccountNetworkAddressChanged(object sender, EventArgs args) { QueueReconnect(System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable()); }
@@ -299,12 +243,7 @@ namespace BriveNix {
         /// Only an AccountAccessException locks the account; other errors leave the stored session
         /// in place.
         /// </summary>
-        private async Task VerifyReconnectedSession() { if (!accountAccess.HasRefreshToken) return; checkingSession=true; try { await accountAccess.Heartbeat(); } catch (AccountAccessException error) { LockAccount(error.Message); } catch (Exception) { /* The stored session remains authoritative until the service is reachable. */ } finally { checkingSession=false; } }
-        /// <summary>
-        /// Pending profile changes are flushed first, and the account is locked whether or not the
-        /// service logout succeeds.
-        /// </summary>
-        private async Task SignOut() { if (accountBusy) return; accountBusy=true; try { await settings.FlushProfile(); await accountAccess.Logout(); LockAccount("请用管理员分配的用户名或激活码登录"); } catch (Exception) { LockAccount("请用管理员分配的用户名或激活码登录"); } finally { accountBusy=false; } }
+        private async Task VerifyReconnectedSession() { if (!accountAccess.Allowed) return; checkingSession=true; try { await accountAccess.CheckSession(accountLifetime.Token); } catch (AccountRequestError error) when (error.Status == System.Net.HttpStatusCode.Unauthorized) { LockAccount("用户已停用或登录过期，请重新登录。"); } catch (Exception) { /* The stored session remains authoritative until the service is reachable. */ } finally { checkingSession=false; } }
         private void LockAccount(string message) {
             // The session is dropped before the disposal check, so it is cleared even while the
             // form is closing.

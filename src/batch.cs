@@ -26,7 +26,7 @@ namespace BriveNix {
         /// Only items written in place into a local run folder with a recorded output stamp
         /// qualify; Replace clears InPlace on failure, which drops the row from later passes.
         /// </summary>
-        public bool CanReplace { get { return InPlace && Place == BatchPlace.Local && After != null; } }
+        public bool CanReplace { get { return InPlace && Place == BatchPlace.Written && After != null; } }
     }
     internal sealed class FileStamp {
         public readonly long Length; private readonly DateTime written;
