@@ -901,6 +901,7 @@ namespace BriveNix
                 if (signal != null && signal.WaitOne(0)) WakeWindow();
             };
             activationTimer.Start();
+            Shown += VerifyAccess;
             RefreshStartup();
             // windowBehaviorReady is set before the shortcut is registered; it also gates the
             // close handling and window-size saving.

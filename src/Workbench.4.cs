@@ -456,6 +456,15 @@ namespace BriveNix
             updateTimer.Dispose(); updateLifetime.Cancel(); updateLifetime.Dispose();
         }
 
+        private async void VerifyAccess(object sender, EventArgs e)
+        {
+            // A hidden launch goes to the tray before the window size is applied and the image
+            // opens.
+            if (launchHidden) MinimizeToTray();
+            ApplyProfileWindowSize();
+            await OpenAuthenticatedImage();
+        }
+
 
 
         private void SetAutoLogin(bool enabled)
