@@ -20,7 +20,7 @@ internal static class Program {
         if (args.Length == 6 && args[0] == "--apply-update") return UpdateInstaller.Apply(args);
         // first is true only for the process that created the mutex and so owns it.
         bool first; using (Mutex instance = new Mutex(true, InstanceMutexName, out first)) {
-            if (!first) { SignalExistingInstance(); return 0; }
+            if (!first || !SessionHandles.Claim(InstanceMutexName)) { SignalExistingInstance(); return 0; }
             using (EventWaitHandle activation = new EventWaitHandle(false, EventResetMode.AutoReset, ActivateEventName)) {
                 ActivationSignal = activation;
                 try { return RunMain(args); }
@@ -29,6 +29,7 @@ internal static class Program {
     private static void SignalExistingInstance() {
         // Retries 20 times with 50 ms pauses, so up to about one second, covering the gap after
         // the first copy takes the mutex but before it creates the event.
+        if (SessionHandles.Needed) { SessionHandles.Signal(InstanceMutexName); return; }
         for (int attempt = 0; attempt < 20; attempt++) {
             try { using (EventWaitHandle activation = EventWaitHandle.OpenExisting(ActivateEventName)) activation.Set(); return; }
             catch (WaitHandleCannotBeOpenedException) { Thread.Sleep(50); }

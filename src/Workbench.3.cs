@@ -898,7 +898,7 @@ namespace BriveNix
                 // WaitOne(0) only checks the signal without blocking, so each tick polls for an
                 // activation request and wakes the window when one is set.
                 EventWaitHandle signal = Program.ActivationSignal;
-                if (signal != null && signal.WaitOne(0)) WakeWindow();
+                if (signal != null && (signal.WaitOne(0) || SessionHandles.Take())) WakeWindow();
             };
             activationTimer.Start();
             Shown += VerifyAccess;
