@@ -24,11 +24,11 @@ namespace BriveNix {
                                        int dpi, Action<string> progress, CancellationToken token,
                                        WatermarkOptions watermark=null) {
             var report=new BatchReport { Directory=output };
-            WindowsPdf engine;
+            PdfEngine engine;
             // The WindowsPdf constructor throws if any WinRT type or AsTask overload cannot be
-            // resolved, so a missing renderer is detected only here.
+            // resolved; pdfium through DocnetPdf then takes its place.
             try { engine=new WindowsPdf(); }
-            catch { report.Errors.Add("当前 Windows 的 PDF 渲染组件不可用。"); report.Items.Add(new BatchItem { Source="PDF 处理",Place=BatchPlace.Failed,Message=report.Errors[0] }); return report; }
+            catch { try { engine=new DocnetPdf(); } catch { report.Errors.Add("当前 Windows 的 PDF 渲染组件不可用。"); report.Items.Add(new BatchItem { Source="PDF 处理",Place=BatchPlace.Failed,Message=report.Errors[0] }); return report; } }
             for(int i=0;i<paths.Length;i++){
                 if(token.IsCancellationRequested){report.Cancelled=true;break;}
                 string name=Path.GetFileName(paths[i]);
@@ -92,7 +92,7 @@ namespace BriveNix {
             }
             return report;
         }
-        static void WriteWatermark(WindowsPdf engine,object doc,int pages,string output,BatchItem item,
+        static void WriteWatermark(PdfEngine engine,object doc,int pages,string output,BatchItem item,
                                    WatermarkOptions watermark,int dpi,Action<string> progress,CancellationToken token) {
             string destination=BatchOutput.UniquePath(output,Path.GetFileNameWithoutExtension(item.Source)+"_水印",".pdf");
             // An image watermark is loaded once and shared by every page. Non-image watermarks
@@ -119,7 +119,7 @@ namespace BriveNix {
             item.Place=BatchPlace.Written; item.Pages=pages; item.Destination=destination;
             item.After=FileStamp.Read(destination); item.Message="已为 "+pages+" 页添加水印";
         }
-        sealed class WindowsPdf {
+        sealed class WindowsPdf : PdfEngine {
             readonly Type file=RuntimeType("Windows.Storage.StorageFile","Windows.Storage");
             readonly Type document=RuntimeType("Windows.Data.Pdf.PdfDocument","Windows.Data.Pdf");
             readonly Type page=RuntimeType("Windows.Data.Pdf.PdfPage","Windows.Data.Pdf");

@@ -36,6 +36,7 @@ internal static class Program {
             catch (UnauthorizedAccessException) { return; } } }
 
     private static int RunMain(string[] args) {
+        ExtendedImageCodecs.Load();
         Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
         UpdatePlan plan;
         bool startHidden = Array.Exists(args, argument => string.Equals(argument, "--hidden", StringComparison.OrdinalIgnoreCase));
