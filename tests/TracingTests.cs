@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -29,6 +31,30 @@ namespace BriveNix.Tests
                 Assert.Equal(new[] { 200L, 600L }, result.Outlines.Select(o => o.Area2).OrderBy(a => a));
                 Assert.Equal(Rectangle.FromLTRB(5, 5, 50, 25), result.Bounds);
             }
+        }
+    
+        [Fact]
+        public void PlotHoldsTheKeptShapesScaledByTheDeviceProfile()
+        {
+            string profile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "device-test.ini");
+            string output = Path.GetTempFileName();
+            File.WriteAllLines(profile, new[] { "units=10", "offset_x=5", "mirror_x=0" });
+            try
+            {
+                using (var raster = Drawing(60, 40, new Rectangle(5, 5, 10, 10), new Rectangle(30, 10, 20, 15)))
+                {
+                    TraceResult traced = Tracer.Find(raster, Workbench.DefaultThreshold, false, 2, 0.7, CancellationToken.None);
+                    // As the page does once the small square is removed in the preview.
+                    var kept = new TraceResult(traced.Outlines.Where(o => o.Area2 == 600).ToList());
+                    PlotWriter.Save(kept, 20, 15, false, false, output);
+                }
+                string[] commands = File.ReadAllText(output).Split(new[] { ";\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                Assert.Equal(1, commands.Count(c => c.StartsWith("PU") && c.Length > 2));
+                var points = commands.Where(c => c.StartsWith("PU") || c.StartsWith("PD")).SelectMany(c => c.Substring(2).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)).Select(int.Parse).ToList();
+                var xs = points.Where((v, i) => i % 2 == 0).ToList(); var ys = points.Where((v, i) => i % 2 == 1).ToList();
+                Assert.Equal(new[] { 50, 250, 0, 150 }, new[] { xs.Min(), xs.Max(), ys.Min(), ys.Max() });
+            }
+            finally { File.Delete(profile); File.Delete(output); }
         }
     }
 }
