@@ -39,5 +39,25 @@ namespace BriveNix.Tests
                 UpdateRelease.ReadVersions(Envelope(list), UpdateRelease.ReadPublicKey(), "stable"));
             Assert.Throws<InvalidDataException>(() => UpdateRelease.ReadVersions(Envelope(list.Replace("v1.2", "1.0.0.0")), UpdateRelease.ReadPublicKey(), "stable"));
         }
+    
+        // Against stubs/site.py, where .ci/run publishes a 1.1.0.0 build of the workbench.
+        [Fact]
+        public void NewerReleaseOnTheSiteIsFoundDownloadedAndVerified()
+        {
+            Uri site;
+            Assert.True(UpdateDownload.TrySite(UpdateRelease.DefaultSite, out site));
+            string directory = Path.Combine(Path.GetTempPath(), "brivenix-update-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                using (var download = new UpdateDownload(UpdateRelease.ReadPublicKey()))
+                {
+                    UpdateRelease release = download.Check(site, "stable", System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+                    Assert.Equal(new Version(1, 1, 0, 0), release.Version);
+                    download.Fetch(site, release, directory, null, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+                    Assert.Equal(release.Bytes, new FileInfo(Path.Combine(directory, release.FileName)).Length);
+                }
+            }
+            finally { if (Directory.Exists(directory)) Directory.Delete(directory, true); }
+        }
     }
 }
