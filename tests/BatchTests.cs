@@ -86,5 +86,23 @@ namespace BriveNix.Tests
             Assert.Equal(BatchPlace.Failed, pages.Items[1].Place);
             Assert.Single(pages.Errors);
         }
+    
+        [Fact]
+        public void ReplaceSwapsUnchangedOriginalsAndKeepsTheCopyOfAChangedOne()
+        {
+            string[] files = Inputs(false);
+            ImageResize resize;
+            Assert.True(ImageResize.TryCreate("20", "20", ResizeMode.Stretch, out resize));
+            // As the images page runs a batch: a run folder of its own beside the sources.
+            var report = ImageTools.Run(files, BatchFiles.CreateImageFolder(folder), new ImageOptions { Operation = ImageOperation.Resize, Resize = resize }, _ => { }, CancellationToken.None);
+            report.OwnsOutputFolder = true;
+            File.AppendAllText(files[1], "changed");
+            Assert.Equal(1, BatchFiles.Replace(report, CancellationToken.None));
+            Assert.Equal(BatchPlace.Replaced, report.Items[0].Place);
+            using (var replaced = ImageTools.Load(files[0])) Assert.Equal(new Size(20, 20), replaced.Size);
+            Assert.False(File.Exists(report.Items[0].Destination));
+            Assert.Equal(BatchPlace.Written, report.Items[1].Place);
+            Assert.True(File.Exists(report.Items[1].Destination));
+        }
     }
 }
