@@ -56,5 +56,47 @@ namespace BriveNix.Tests
             }
             finally { File.Delete(profile); File.Delete(output); }
         }
+    
+        [Fact]
+        public void EnhancedImageIsEnlargedAndSavedAsPng()
+        {
+            string output = Path.GetTempFileName();
+            try
+            {
+                using (var snapshot = new Bitmap(40, 30))
+                {
+                    using (var g = Graphics.FromImage(snapshot)) { g.Clear(Color.White); g.FillRectangle(Brushes.Black, 10, 10, 20, 10); }
+                    using (Raster enhanced = Enhancer.Prepare(snapshot, snapshot.Size, 3, 2, CancellationToken.None)) enhanced.SavePng(output);
+                }
+                using (var saved = new Bitmap(output))
+                {
+                    Assert.Equal(new Size(120, 90), saved.Size);
+                    Assert.True(saved.GetPixel(60, 45).GetBrightness() < 0.2f);
+                    Assert.True(saved.GetPixel(5, 5).GetBrightness() > 0.8f);
+                }
+            }
+            finally { File.Delete(output); }
+        }
+    
+        [Fact]
+        public void FinishPreviewRendersTheShapesAndBurnsInTheWatermark()
+        {
+            using (var raster = Drawing(60, 40, new Rectangle(30, 10, 20, 15)))
+            using (var canvas = new FinishCanvas())
+            {
+                TraceResult result = Tracer.Find(raster, Workbench.DefaultThreshold, false, 2, 0.7, CancellationToken.None);
+                Bitmap rendered = FinishRenderer.Create(result, 20, 15, new DeviceProfile(), new Size(400, 300));
+                using (var plain = (Bitmap)rendered.Clone())
+                {
+                    canvas.Replace(rendered);
+                    using (Bitmap marked = canvas.CreateWatermarkedImage())
+                    {
+                        var pixels = Enumerable.Range(0, plain.Width * plain.Height).Select(p => new Point(p % plain.Width, p / plain.Width)).ToList();
+                        Assert.Contains(pixels, p => plain.GetPixel(p.X, p.Y) != plain.GetPixel(0, 0));
+                        Assert.Contains(pixels, p => marked.GetPixel(p.X, p.Y) != plain.GetPixel(p.X, p.Y));
+                    }
+                }
+            }
+        }
     }
 }
