@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 namespace BriveNix.Tests
@@ -38,6 +39,29 @@ namespace BriveNix.Tests
                 {
                     Assert.Equal(Appearance.System, Settings(bench).Appearance);
                     Assert.Equal(WindowCloseAction.Ask, Settings(bench).WindowClose);
+                }
+            }
+            finally { File.Delete(file); }
+        }
+    
+        [Fact]
+        public void ClosingFollowsTheCloseActionAndTheTrayBringsTheWindowBack()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                using (var bench = new Workbench(null, file))
+                {
+                    Call(bench, "SaveCloseAction", WindowCloseAction.Minimize);
+                    bench.Show(); Application.DoEvents();
+                    bench.Close(); Application.DoEvents();
+                    Assert.False(bench.IsDisposed);
+                    Assert.False(bench.Visible);
+                    Call(bench, "WakeWindow"); Application.DoEvents();
+                    Assert.True(bench.Visible);
+                    Call(bench, "SaveCloseAction", WindowCloseAction.Exit);
+                    bench.Close(); Application.DoEvents();
+                    Assert.True(bench.IsDisposed);
                 }
             }
             finally { File.Delete(file); }
