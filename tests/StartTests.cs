@@ -33,5 +33,16 @@ namespace BriveNix.Tests
                 finally { if (!first.HasExited) first.Kill(); }
             }
         }
+    
+        [Fact]
+        public void UpdateProbeAnswersWhetherTheBuildIsThatVersion()
+        {
+            foreach (var probe in new[] { Tuple.Create("1.0.0.0", true), Tuple.Create("1.1.0.0", false) })
+                using (Process run = Start("--update-probe " + probe.Item1))
+                {
+                    Assert.True(run.WaitForExit(30000));
+                    Assert.Equal(probe.Item2, run.ExitCode == 0);
+                }
+        }
     }
 }
