@@ -26,6 +26,12 @@ namespace BriveNix.Tests
                 Assert.Equal(HttpStatusCode.Unauthorized, refused.Status);
                 access.SignIn("carol", "carol-pass-2", CancellationToken.None).GetAwaiter().GetResult();
                 Assert.True(access.Allowed);
+                // The heartbeat holds until the service ends the session.
+                access.CheckSession(CancellationToken.None).GetAwaiter().GetResult();
+                string site = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/site.py");
+                using (var expire = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", "\"" + site + "\" expire carol") { UseShellExecute = false })) expire.WaitForExit();
+                var expired = Assert.ThrowsAny<AccountRequestError>(() => access.CheckSession(CancellationToken.None).GetAwaiter().GetResult());
+                Assert.Equal(HttpStatusCode.Unauthorized, expired.Status);
             }
         }
     }
