@@ -53,6 +53,9 @@ namespace BriveNix.Tests
                 {
                     UpdateRelease release = download.Check(site, "stable", System.Threading.CancellationToken.None).GetAwaiter().GetResult();
                     Assert.Equal(new Version(1, 1, 0, 0), release.Version);
+                    // The administrator's version list, and the manifest of the version picked from it.
+                    Assert.Contains(release.Version, download.ListVersions(site, "stable", System.Threading.CancellationToken.None).GetAwaiter().GetResult());
+                    Assert.Equal(release.Bytes, download.ReadVersion(site, release.Version, "stable", System.Threading.CancellationToken.None).GetAwaiter().GetResult().Bytes);
                     download.Fetch(site, release, directory, null, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
                     Assert.Equal(release.Bytes, new FileInfo(Path.Combine(directory, release.FileName)).Length);
                 }
