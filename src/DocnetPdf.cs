@@ -21,11 +21,9 @@ namespace BriveNix {
     internal sealed class DocnetPdf : PdfEngine {
         // Touching the library loads pdfium, so a missing native library fails here as in WindowsPdf.
         readonly DocLib library=DocLib.Instance;
-        public object Open(string path,CancellationToken token) {
-            string full=Path.GetFullPath(path);
-            using(var reader=library.GetDocReader(full,new PageDimensions(1d))) reader.GetPageCount();
-            return full;
-        }
+        // PdfImages calls PageCount right after Open, in the same try, so a file pdfium cannot read
+        // is reported there.
+        public object Open(string path,CancellationToken token) { return Path.GetFullPath(path); }
         public int PageCount(object doc) { using(var reader=library.GetDocReader((string)doc,new PageDimensions(1d))) return reader.GetPageCount(); }
         public SizeF Render(object doc,int number,ImageOutput format,int dpi,Stream output,CancellationToken token) {
             double width,height;
