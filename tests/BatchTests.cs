@@ -2,7 +2,9 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace BriveNix.Tests
@@ -103,6 +105,36 @@ namespace BriveNix.Tests
             Assert.False(File.Exists(report.Items[0].Destination));
             Assert.Equal(BatchPlace.Written, report.Items[1].Place);
             Assert.True(File.Exists(report.Items[1].Destination));
+        }
+
+        [Fact]
+        public void ResizePageRunsAtATypedPercentage()
+        {
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            var settings = WorkbenchSettings.Load(Path.Combine(folder, "settings.ini"));
+            using (var page = new BatchToolPage(false, new BatchJob(), settings))
+            {
+                Func<string, NumericTextBox> field = name => (NumericTextBox)typeof(BatchToolPage).GetField(name, flags).GetValue(page);
+                foreach (var typed in new[] { Tuple.Create("resizeHeight", "0%"), Tuple.Create("resizeWidth", "50%") })
+                {
+                    foreach (char key in typed.Item2)
+                    {
+                        var press = new KeyPressEventArgs(key);
+                        typeof(NumericTextBox).GetMethod("OnKeyPress", flags).Invoke(field(typed.Item1), new object[] { press });
+                        if (!press.Handled) field(typed.Item1).AppendText(key.ToString());
+                    }
+                    field(typed.Item1).Commit();
+                }
+                Assert.Equal("", field("resizeHeight").Text);
+                Assert.Equal("50%", settings.Read("images.resize_width_value", null));
+                page.AddFiles(Inputs(false));
+                typeof(BatchToolPage).GetMethod("SetOutputFolder", flags).Invoke(page, new object[] { folder });
+                typeof(BatchToolPage).GetMethod("SelectOperation", flags).Invoke(page, new object[] { ImageOperation.Resize });
+                typeof(BatchToolPage).GetMethod("Start", flags).Invoke(page, null);
+                BatchReport report = null;
+                for (int i = 0; i < 500 && (report = (BatchReport)typeof(BatchToolPage).GetField("currentReport", flags).GetValue(page)) == null; i++) { Application.DoEvents(); Thread.Sleep(20); }
+                Assert.Equal(new[] { new Size(20, 15), new Size(25, 15) }, report.Items.Select(item => item.OutputSize));
+            }
         }
     }
 }
