@@ -18,6 +18,11 @@ namespace BriveNix.Tests
             return (WorkbenchSettings)typeof(Workbench).GetField("settings", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(bench);
         }
 
+        static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
         [Fact]
         public void SettingsPageChoicesSurviveARestartUntilReset()
         {
@@ -26,6 +31,8 @@ namespace BriveNix.Tests
             {
                 using (var bench = new Workbench(null, file))
                 {
+                    Field<NumericUpDown>(bench, "width").Value = 200;
+                    Field<TextBox>(Field<Control>(bench, "pdfPage"), "markText").Text = "DRAFT";
                     Call(bench, "SaveAppearance", Appearance.Dark);
                     Call(bench, "SaveCloseAction", WindowCloseAction.Exit);
                 }
@@ -33,7 +40,11 @@ namespace BriveNix.Tests
                 {
                     Assert.Equal(Appearance.Dark, Settings(bench).Appearance);
                     Assert.Equal(WindowCloseAction.Exit, Settings(bench).WindowClose);
+                    Assert.Equal("DRAFT", Field<TextBox>(Field<Control>(bench, "pdfPage"), "markText").Text);
                     Call(bench, "RestoreDefaults");
+                    // Every control bound to a key shows its default again, as after a restart.
+                    Assert.Equal(100, Field<NumericUpDown>(bench, "width").Value);
+                    Assert.Equal("", Field<TextBox>(Field<Control>(bench, "pdfPage"), "markText").Text);
                 }
                 using (var bench = new Workbench(null, file))
                 {
