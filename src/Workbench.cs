@@ -104,6 +104,8 @@ namespace BriveNix {
             var savedLogin = accountCredentials.Read();
             settingsPage.SetAutoLoginPreference(settings.AutoLogin);
             if (savedLogin!=null) settingsPage.ShowSavedCredentials(savedLogin.Username, savedLogin.Password, settings.AutoLogin);
+            // Automatic sign-in goes through the same SignIn once the window (or the tray) is shown.
+            if (savedLogin!=null && settings.AutoLogin) Shown += async (s, args) => await SignIn(savedLogin.Username, savedLogin.Password);
             settingsPage.AutoLoginChanged += enabled => { settings.AutoLogin = enabled; SavePreferences(); };
             settingsPage.ActivationRequested += async () => await ActivateAccount();
             settingsPage.ForgetCredentialsRequested += () => { try { accountCredentials.Clear(); } catch (Exception) { UpdateAccountView("本机登录信息清除失败，请检查本地文件权限。"); } };

@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace BriveNix.Tests
@@ -9,6 +11,36 @@ namespace BriveNix.Tests
     // with the initial password initpass1.
     public class AccountTests
     {
+        static void Site(string arguments)
+        {
+            string site = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/site.py");
+            using (var run = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", "\"" + site + "\" " + arguments) { UseShellExecute = false })) run.WaitForExit();
+        }
+
+        [Fact]
+        public void SavedCredentialsWithAutoLoginSignInAtStart()
+        {
+            Site("user dave --password initpass1");
+            using (var access = new AccountAccess()) access.SetInitialPassword("dave", "initpass1", "dave-pass-2", CancellationToken.None).GetAwaiter().GetResult();
+            // Where the workbench keeps the credentials that 记住密码 saves.
+            var saved = new AccountCredentials(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OBROVIA", "Workbench"));
+            string file = Path.GetTempFileName();
+            try
+            {
+                saved.Save("dave", "dave-pass-2");
+                File.WriteAllText(file, "account.auto_login=1\r\n");
+                using (var access = new AccountAccess())
+                using (var bench = new Workbench(null, file, null, access))
+                {
+                    bench.Show();
+                    for (int i = 0; i < 500 && !access.Allowed; i++) { Application.DoEvents(); Thread.Sleep(20); }
+                    Assert.True(access.Allowed);
+                    Assert.Equal("dave", access.Profile.username);
+                }
+            }
+            finally { saved.Clear(); File.Delete(file); }
+        }
+
         [Fact]
         public void InitialPasswordIsReplacedThenSignInUnlocksAndAWrongPasswordIsRefused()
         {
@@ -28,8 +60,7 @@ namespace BriveNix.Tests
                 Assert.True(access.Allowed);
                 // The heartbeat holds until the service ends the session.
                 access.CheckSession(CancellationToken.None).GetAwaiter().GetResult();
-                string site = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/site.py");
-                using (var expire = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", "\"" + site + "\" expire carol") { UseShellExecute = false })) expire.WaitForExit();
+                Site("expire carol");
                 var expired = Assert.ThrowsAny<AccountRequestError>(() => access.CheckSession(CancellationToken.None).GetAwaiter().GetResult());
                 Assert.Equal(HttpStatusCode.Unauthorized, expired.Status);
             }
