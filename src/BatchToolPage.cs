@@ -498,7 +498,7 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
  /// </summary>
  void BuildWatermarkFields(){markFields.Dock=DockStyle.None;markFields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
      var typeGroup=Grid(2,1);typeGroup.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50));typeGroup.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50));
-     for(int i=0;i<markTypes.Length;i++){markTypes[i].Dock=DockStyle.Fill;markTypes[i].Margin=new Padding(i==0?0:4,1,i==0?4:0,5);typeGroup.Controls.Add(markTypes[i],i,0);}MarkRow(typeGroup,42);
+     for(int i=0;i<markTypes.Length;i++){markTypes[i].AutoSize=false;markTypes[i].Dock=DockStyle.Fill;markTypes[i].Margin=new Padding(i==0?0:4,1,i==0?4:0,5);typeGroup.Controls.Add(markTypes[i],i,0);}MarkRow(typeGroup,42);
      markText.AccessibleName="水印文本";markText.Dock=DockStyle.Fill;markText.Margin=Padding.Empty;MarkRow(MarkSection("水印文本",markText),47);
      var imageGroup=new Panel{Padding=new Padding(0,3,0,5)};chooseMark.Dock=DockStyle.Fill;imageGroup.Controls.Add(chooseMark);MarkRow(imageGroup,42);
      var colorRow=Grid(2,1);colorRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,52));colorRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,48));colorRow.RowStyles.Add(new RowStyle(SizeType.Percent,100));
