@@ -29,12 +29,15 @@ namespace BriveNix.Tests
             {
                 saved.Save("dave", "dave-pass-2");
                 File.WriteAllText(file, "account.auto_login=1\r\n");
+                var loop = MessageLoop.Install();
                 using (var access = new AccountAccess())
                 using (var bench = new Workbench(null, file, null, access))
                 {
                     bench.Show();
-                    for (int i = 0; i < 500 && !access.Allowed; i++) { Application.DoEvents(); Thread.Sleep(20); }
-                    Assert.True(access.Allowed);
+                    // Signed in, with the tools unlocked.
+                    Func<bool> tools = () => (bool)typeof(Workbench).GetProperty("CanUseTools", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(bench);
+                    loop.RunUntil(tools);
+                    Assert.True(tools());
                     Assert.Equal("dave", access.Profile.username);
                 }
             }

@@ -111,6 +111,7 @@ namespace BriveNix.Tests
         public void ResizePageRunsAtATypedPercentage()
         {
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            var loop = MessageLoop.Install();
             var settings = WorkbenchSettings.Load(Path.Combine(folder, "settings.ini"));
             using (var page = new BatchToolPage(false, new BatchJob(), settings))
             {
@@ -131,8 +132,8 @@ namespace BriveNix.Tests
                 typeof(BatchToolPage).GetMethod("SetOutputFolder", flags).Invoke(page, new object[] { folder });
                 typeof(BatchToolPage).GetMethod("SelectOperation", flags).Invoke(page, new object[] { ImageOperation.Resize });
                 typeof(BatchToolPage).GetMethod("Start", flags).Invoke(page, null);
-                BatchReport report = null;
-                for (int i = 0; i < 500 && (report = (BatchReport)typeof(BatchToolPage).GetField("currentReport", flags).GetValue(page)) == null; i++) { Application.DoEvents(); Thread.Sleep(20); }
+                loop.RunUntil(() => typeof(BatchToolPage).GetField("currentReport", flags).GetValue(page) != null);
+                var report = (BatchReport)typeof(BatchToolPage).GetField("currentReport", flags).GetValue(page);
                 Assert.Equal(new[] { new Size(20, 15), new Size(25, 15) }, report.Items.Select(item => item.OutputSize));
             }
         }
