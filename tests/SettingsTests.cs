@@ -35,6 +35,7 @@ namespace BriveNix.Tests
                     Field<TextBox>(Field<Control>(bench, "pdfPage"), "markText").Text = "DRAFT";
                     Call(bench, "SaveAppearance", Appearance.Dark);
                     Call(bench, "SaveCloseAction", WindowCloseAction.Exit);
+                    Call(bench, "SetAutoLogin", true);
                 }
                 using (var bench = new Workbench(null, file))
                 {
@@ -50,6 +51,8 @@ namespace BriveNix.Tests
                 {
                     Assert.Equal(Appearance.System, Settings(bench).Appearance);
                     Assert.Equal(WindowCloseAction.Ask, Settings(bench).WindowClose);
+                    // The account choices are not among what the reset restores.
+                    Assert.True(Settings(bench).AutoLogin);
                 }
             }
             finally { File.Delete(file); }
