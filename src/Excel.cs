@@ -275,14 +275,15 @@ namespace BriveNix
         {
             public TaskCarrier task;
             public bool pdf;
+            public Size size;
             /// <summary>
             /// Chooses between the PDF writer and Combine; both receive the full file list and the
-            /// shared cancellation token.
+            /// shared cancellation token. Combine hands back the size of the joined picture.
             /// </summary>
             public void Run(Stream stream)
             {
                 if (pdf) ImagePdfWriter.Write(task.files, stream, task.progress, task.token);
-                else ImageTools.Combine(task.files, stream, task.options, task.progress, task.token);
+                else size = ImageTools.Combine(task.files, stream, task.options, task.progress, task.token);
             }
         }
 
@@ -347,9 +348,9 @@ namespace BriveNix
                     item.Place = BatchPlace.Written; item.Destination = output;
                     item.After = FileStamp.Read(output);
                     item.Message = combine.pdf ? "合并为 PDF" : "合并为图片";
-                    // The PDF has no pixel size to report, so only a combined image is measured by
-                    // reopening the written file.
-                    if (!combine.pdf) item.OutputSize = InspectSize(output);
+                    // The PDF has no pixel size to report, so only a combined image gives the size of
+                    // the canvas it was drawn on.
+                    if (!combine.pdf) item.OutputSize = combine.size;
                 }
                 catch (OperationCanceledException)
                 {
@@ -585,7 +586,7 @@ namespace BriveNix
         /// pictures of 100×50, 200×80 and 150×60 joined horizontally with a gap of 10 give 470×80,
         /// with the 50-high picture drawn at y = 15.
         /// </summary>
-        private static void Combine(string[] inputs, Stream stream, ImageOptions options,
+        private static Size Combine(string[] inputs, Stream stream, ImageOptions options,
             Action<string> progress, CancellationToken token)
         {
             var sizes = new Size[inputs.Length];
@@ -631,6 +632,7 @@ namespace BriveNix
                 // Save gets no token here; cancellation is honoured at the per-picture checks
                 // above.
                 Save(canvas, stream, options.Format, options.Quality);
+                return canvas.Size;
             }
         }
 

@@ -81,14 +81,14 @@ namespace BriveNix {
             using (var bubble = new SolidBrush(Color.FromArgb(189, 24, 24, 24)))
             using (var format = new StringFormat(StringFormat.GenericTypographic)) {
                 graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
-                // Measuring against the paper width lets long text wrap; the badge grows left and
-                // up from the inset corner by the text size plus padding.
+                // Measuring and drawing against the paper width lets long text wrap; the badge grows
+                // left and up from the inset corner by the text size plus padding.
                 SizeF size = graphics.MeasureString(Watermark, font, paper.Width, format);
                 float inset = pixels * 0.48f;
                 float right = paper.Right - inset, bottom = paper.Bottom - inset;
                 RectangleF badge = RectangleF.FromLTRB(right - size.Width - 2 * inset, bottom - size.Height - inset, right, bottom);
                 graphics.FillRectangle(bubble, badge);
-                graphics.DrawString(Watermark, font, Brushes.White, badge.X + inset, badge.Y + inset / 2, format);
+                graphics.DrawString(Watermark, font, Brushes.White, new RectangleF(badge.X + inset, badge.Y + inset / 2, paper.Width, badge.Height), format);
             }
         }
 

@@ -214,17 +214,15 @@ namespace BriveNix
         {
             // Nesting is limited to 10 levels.
             var serializer = new JavaScriptSerializer { MaxJsonLength = MaxResponseBytes, RecursionLimit = 10 };
+            string bearer = session;
+            // Fails before the request is built, so no request goes out without a token, even
+            // while no endpoint is known yet.
+            if (authenticated && bearer == null) throw new AccountRequestError(HttpStatusCode.Unauthorized);
             using (var request = new HttpRequestMessage(new HttpMethod(method), new Uri(endpoint, route)))
             {
                 // Asks caches not to store or reuse account replies.
                 request.Headers.CacheControl = new CacheControlHeaderValue { NoStore = true, NoCache = true };
-                if (authenticated)
-                {
-                    string bearer = session;
-                    // Fails before sending, so no request goes out without a token.
-                    if (bearer == null) throw new AccountRequestError(HttpStatusCode.Unauthorized);
-                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
-                }
+                if (authenticated) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
                 // Session and logout calls pass null data and send no body.
                 if (data != null) request.Content = new StringContent(serializer.Serialize(data), Encoding.UTF8, "application/json");
                 using (HttpResponseMessage response = await client.SendAsync(request, token).ConfigureAwait(false))

@@ -124,6 +124,10 @@ namespace BriveNix {
                 if (!CanUseTools && accountAccess.Allowed && !IsDisposed) { accountReconnect.Interval=21000; accountReconnect.Start(); }
                 UpdateAccountView(CanUseTools? "已登录，工具按本机权限开放。" : "工具暂时锁定；用户状态核实后会自动开放。");
             };
+            // A network change suspends the tools and queues the reconnect check; DisposeAccount
+            // removes both handlers.
+            NetworkChange.NetworkAvailabilityChanged += AccountNetworkAvailabilityChanged;
+            NetworkChange.NetworkAddressChanged += AccountNetworkAddressChanged;
             accountHeartbeat.Interval = CheckInterval;
             accountHeartbeat.Tick += async (s, args) => {
                 // checkingSession is shared with VerifyReconnectedSession, so a heartbeat never

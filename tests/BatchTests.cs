@@ -77,6 +77,10 @@ namespace BriveNix.Tests
             string[] files = Inputs(false);
             var image = Run(files, new ImageOptions { Operation = ImageOperation.CombineImage, Format = ImageOutput.Png, Horizontal = true, Gap = 4 });
             Assert.Equal(new Size(40 + 50 + 4, 30), image.Items[0].OutputSize);
+            // A format the size check does not read back is still a clean combine.
+            var tiff = Run(files, new ImageOptions { Operation = ImageOperation.CombineImage, Format = ImageOutput.Tiff });
+            Assert.Empty(tiff.Errors);
+            Assert.Equal(new Size(50, 60), tiff.Items[0].OutputSize);
             var pdf = Run(files, new ImageOptions { Operation = ImageOperation.CombinePdf });
             string output = Directory.CreateDirectory(Path.Combine(folder, "pages")).FullName;
             File.WriteAllText(Path.Combine(folder, "fake.pdf"), "not a pdf");

@@ -36,6 +36,10 @@ namespace BriveNix.Tests
                     Call(bench, "SaveAppearance", Appearance.Dark);
                     Call(bench, "SaveCloseAction", WindowCloseAction.Exit);
                     Call(bench, "SetAutoLogin", true);
+                    // An administrator can be put on the test update channel.
+                    var page = Field<SettingsPage>(bench, "settingsPage");
+                    page.SetUpdateChannel("test", true);
+                    Assert.Equal("test", page.SelectedUpdateChannel);
                 }
                 using (var bench = new Workbench(null, file))
                 {
