@@ -77,7 +77,7 @@ namespace BriveNix.Tests
             string[] files = Inputs(false);
             var image = Run(files, new ImageOptions { Operation = ImageOperation.CombineImage, Format = ImageOutput.Png, Horizontal = true, Gap = 4 });
             Assert.Equal(new Size(40 + 50 + 4, 30), image.Items[0].OutputSize);
-            // A format the size check does not read back is still a clean combine.
+            // A format that ImageTools.Load cannot read still combines cleanly and reports the canvas size.
             var tiff = Run(files, new ImageOptions { Operation = ImageOperation.CombineImage, Format = ImageOutput.Tiff });
             Assert.Empty(tiff.Errors);
             Assert.Equal(new Size(50, 60), tiff.Items[0].OutputSize);
