@@ -1,360 +1,527 @@
 /*
- * Gates the workbench's tools behind an account session held by AccountAccess and keeps account
- * preferences in step with a central profile. ConfigureAccount wires the settings-page events and
- * three timers: a one-shot reconnect that refreshes the session, a heartbeat that locks the
- * account only when the service rejects it, and a debounced sync that uploads preference changes.
- * Sign-in and activation both finish in CompleteAccountSignIn, which merges the cloud profile with
- * local and pending changes before it unlocks tools. Uploads that fail are written to a
- * per-account pending file and merged back at the next sign-in. The accountBusy flag keeps these
- * operations from overlapping, and closing the window can wait for a last upload.
+ * Builds the whole main window and connects its controls to stored preferences and to the tracing,
+ * preview, export and account logic elsewhere in the partial class. The constructor loads settings
+ * and selects the theme before any control is built, because the builders and the final
+ * Theme.Apply read those colours and values. Layout nests tables: a header above the tool
+ * navigation, and for the cutting tool a file bar, a view bar, side-by-side previews with a hidden
+ * finish preview, a fixed inspector column and a status line. ConfigureLorvofenPreferences pairs each
+ * LORVOFEN control with a settings key. Each settings change marks preferences dirty and restarts a
+ * save timer.
  */
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Linq;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
-namespace BriveNix {
-    internal sealed partial class Workbench : Form {
-        internal const string WorkbenchName = "PRITERIA";
-        internal const string LocalTestAccountName = "测试"; internal const string LocalTestSuffix = "";
-        private readonly AccountAccess accountAccess = new AccountAccess();
-        private readonly AccountCredentials accountCredentials;
-        private readonly System.Windows.Forms.Timer accountReconnect = new System.Windows.Forms.Timer();
-        private readonly System.Windows.Forms.Timer accountHeartbeat = new System.Windows.Forms.Timer();
-        private readonly System.Windows.Forms.Timer accountSync = new System.Windows.Forms.Timer();
-        private readonly CancellationTokenSource accountLifetime = new CancellationTokenSource();
+namespace BriveNix
+{
+    internal sealed partial class Workbench : Form
+    {
         /// <summary>
-        /// The last settings known to match the server; PendingChanges diffs the current local
-        /// settings against it to build each upload.
+        /// A null preferenceFile, startup or access falls back to a default instance, so callers
+        /// can pass only the initial image path. A non-empty initialPath opens the cutting tool
+        /// directly.
         /// </summary>
-        private Dictionary<string,string> cloudBaseline = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
-        /// <summary>
-        /// Starts completed so the first sync tick and the exit check see no upload in flight.
-        /// </summary>
-        private Task profileSave = Task.CompletedTask;
-        private bool accountBusy, checkingSession;
-        /// <summary>
-        /// exitSyncPending holds the form open while a final upload runs; exitingAfterSync lets the
-        /// Close that follows it through.
-        /// </summary>
-        private bool exitSyncPending;
-        private bool exitingAfterSync;
-        private bool onlineConfirmed;
-        /// <summary>
-        /// Incremented on every queued network change.
-        /// </summary>
-        private int connectionGeneration;
-        private string imageOnLaunch;
-        private string pendingAvatar;
-        /// <summary>
-        /// Page to return to once tools unlock; SuspendAccountTools records the page that was open
-        /// when tools locked.
-        /// </summary>
-        private ToolPage accountLanding = ToolPage.Images;
-        private bool legacyPendingLoaded;
-        /// <summary>
-        /// When true, every account check is bypassed: CanUseTools is always true and
-        /// ConfigureAccount skips all service wiring.
-        /// </summary>
-        internal static readonly bool LocalTest = false;
-        internal const int DefaultThreshold = 180; private const int SidebarWidth = 267;
-        private const int CheckInterval = 6 * 60 * 60 * 1000; private const string CurrentUpdateChannel = "stable";
-        /// <summary>
-        /// Null when no profile is loaded; PendingProfilePath hashes this name, so it needs a
-        /// signed-in or local-test account.
-        /// </summary>
-        [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr window); private string AccountName { get { return LocalTest ? LocalTestAccountName : accountAccess.Profile == null ? null : accountAccess.Profile.username; } }
-        /// <summary>
-        /// Needs both permission from the stored session and onlineConfirmed, which any network
-        /// change clears, so a signed-in account still has locked tools until the session is
-        /// confirmed again.
-        /// </summary>
-        private bool CanUseTools { get { return LocalTest || (accountAccess.Allowed && onlineConfirmed); } }
-        private void ConfigureAccount(ToolPage landing, string launchImage) {
-            accountLanding = landing;
-            imageOnLaunch = launchImage;
-            if (LocalTest) {
-                SetAccountTools(true);
-                UpdateAccountView("本地测试，可直接使用工作台。");
-                // The short delay after Shown lets the window finish appearing before it opens the
-                // launch image or navigates.
-                Shown += async delegate { await Task.Delay(320); if (imageOnLaunch!=null) await OpenAuthenticatedImage(); else navigation.Navigate(accountLanding); };
-                return;
+        internal Workbench(string initialPath, string preferenceFile = null, StartupRegistration startup = null, AccountAccess access = null, bool launchHidden = false)
+        {
+            this.launchHidden = launchHidden;
+            // The LORVOFEN page's own controls, timers and helpers; the builders below lay them out.
+            original = new Preview(false); paths = new Preview(true);
+            sourceName = new Label(); fileInfo = new Label(); sourceInfo = new Label(); pathInfo = new Label(); status = new Label();
+            enhanceDetails = new ThemeCheckBox("增强细节"); locked = new ThemeCheckBox("锁定比例");
+            overlay = new ThemeCheckBox("叠加原图"); showEnhanced = new ThemeCheckBox("显示增强图");
+            tracePreset = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+            width = Theme.Number(1, 1000, 100, 2); height = Theme.Number(1, 1000, 100, 2);
+            open = Theme.Button("导入图片", true, 104); savePng = Theme.Button("保存增强图", false, 112);
+            export = Theme.Button("导出 LORVOFEN", false, 136); copyPrompt = Theme.Button("复制 AI 提示词", false, 128);
+            compare = Theme.Button("图像对照", true, 100); finish = Theme.Button("成品预览", false, 100);
+            fit = Theme.Button("适应窗口", false, 100);
+            delete = Theme.Button("删除轮廓", false, 96); undo = Theme.Button("撤销删除", false, 96);
+            debounce = new System.Windows.Forms.Timer { Interval = 250 };
+            preferencesTimer = new System.Windows.Forms.Timer { Interval = 800 };
+            activationTimer = new System.Windows.Forms.Timer { Interval = 250 };
+            updateTimer = new System.Windows.Forms.Timer();
+            windowHotkey = new WindowHotkey(); batchJob = new BatchJob(); device = DeviceProfile.Load();
+            // Without an explicit file, preferences live in an ini file beside the executable, in
+            // AppDomain.BaseDirectory.
+            settingsPath = preferenceFile
+                           ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+                                           "workbench-test.ini");
+            accountAccess = access ?? new AccountAccess();
+            // Account credentials are kept apart from the preferences file, in a folder under the
+            // user's local application data.
+            accountCredentials = new AccountCredentials(Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "OBROVIA", "Workbench"));
+            startupRegistration = startup
+                                  ?? new StartupRegistration(Application.ExecutablePath);
+            // Settings must be loaded before Theme.Use because the appearance choice decides the
+            // palette, and Theme.Text and every later builder read the palette.
+            settings = WorkbenchSettings.Load(settingsPath);
+            Theme.Use(WorkbenchSettings.IsDark(settings.Appearance));
+            Theme.UseUiScale(settings.ReadInt("ui_scale", 1, 0, 2));
+            Text = WorkbenchName;
+            Font = new Font("Microsoft YaHei UI", 10f);
+            ForeColor = Theme.Text;
+            BackColor = Color.Black;
+            AutoScaleMode = AutoScaleMode.Dpi;
+            StartPosition = FormStartPosition.CenterScreen;
+            FormBorderStyle = FormBorderStyle.Sizable;
+            MaximizeBox = true;
+            MinimumSize = new Size(800, 600);
+            ClientSize = new Size(1260, 754);
+            Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+            // The embedded logo is optional; when the resource stream is missing, the window
+            // icon's bitmap is used as the brand mark instead.
+            using (Stream image = typeof(Workbench).Assembly
+                                  .GetManifestResourceStream("ObroviaLogo.png"))
+            {
+                if (image == null)
+                {
+                    brandMark = Icon.ToBitmap();
+                }
+                else
+                {
+                    // The bitmap is copied because a GDI+ Bitmap built from a stream needs that
+                    // stream for its whole life. The copy stays valid after the using block
+                    // disposes the resource stream.
+                    using (Bitmap source = new Bitmap(image))
+                    {
+                        brandMark = new Bitmap(source);
+                    }
+                }
             }
-            // A session that is already allowed from an earlier run unlocks tools at startup
-            // without waiting for the service.
-            onlineConfirmed = accountAccess.Allowed;
-            SetAccountTools(CanUseTools);
-            if (!accountAccess.Allowed) settingsPage.SelectCategory(SettingsCategory.AccountInfo);
-            // Seeding the baseline with the current local settings means PendingChanges reports
-            // nothing until the user edits something.
-            if (accountAccess.Allowed) cloudBaseline = settings.CloudSettings();
-            UpdateAccountView(accountAccess.Allowed ? "用户已登录。" : "请用管理员分配的用户登录。");
-            settingsPage.LoginRequested += async (name, secret) => await SignIn(name, secret);
-            var savedLogin = accountCredentials.Read();
-            settingsPage.SetAutoLoginPreference(settings.AutoLogin);
-            if (savedLogin!=null) settingsPage.ShowSavedCredentials(savedLogin.Username, savedLogin.Password, settings.AutoLogin);
-            // Automatic sign-in goes through the same SignIn once the window (or the tray) is shown.
-            if (savedLogin!=null && settings.AutoLogin) Shown += async (s, args) => await SignIn(savedLogin.Username, savedLogin.Password);
-            settingsPage.AutoLoginChanged += enabled => { settings.AutoLogin = enabled; SavePreferences(); };
-            settingsPage.ActivationRequested += async () => await ActivateAccount();
-            settingsPage.ForgetCredentialsRequested += () => { try { accountCredentials.Clear(); } catch (Exception) { UpdateAccountView("本机登录信息清除失败，请检查本地文件权限。"); } };
-            settingsPage.RememberCredentialsChanged += remember => { try { if (!remember) accountCredentials.Clear(); } catch (Exception) { UpdateAccountView("本机登录信息保存失败，请检查本地文件权限。"); } };
-            settingsPage.AdministrationRequested += OpenAccountManagement;
-            settingsPage.LogoutRequested += async () => await SignOutAccount();
-            // One-shot: a tick is skipped, not queued, while an upload is still running or another
-            // account operation holds accountBusy.
-            accountSync.Tick += (s, args) => { accountSync.Stop(); if (profileSave.IsCompleted && !accountBusy) profileSave = SaveCloudProfile(); };
-            // Stops itself and checks the session again. A rejected session locks the account. Any
-            // other failure keeps the stored session, leaves tools suspended and retries after
-            // 21000 ms.
-            accountReconnect.Tick += async (s, args) => {
-                accountReconnect.Stop(); if (!accountAccess.Allowed || accountBusy) return;
-                UpdateAccountView("已重新接入，正在刷新用户信息…"); await CheckAccountSession();
-                if (!CanUseTools && accountAccess.Allowed && !IsDisposed) { accountReconnect.Interval=21000; accountReconnect.Start(); }
-                UpdateAccountView(CanUseTools? "已登录，工具按本机权限开放。" : "工具暂时锁定；用户状态核实后会自动开放。");
+            // The shell has three rows: a 100-pixel file bar, the stage that takes the remaining
+            // height, and a 31-pixel status line.
+            shell = new TableLayoutPanel
+            {
+                Dock = DockStyle.Fill,
+                ColumnCount = 1,
+                RowCount = 3,
+                Margin = Padding.Empty,
+                Tag = Theme.Role.WorkArea
             };
-            // A network change suspends the tools and queues the reconnect check; DisposeAccount
-            // removes both handlers.
-            NetworkChange.NetworkAvailabilityChanged += AccountNetworkAvailabilityChanged;
-            NetworkChange.NetworkAddressChanged += AccountNetworkAddressChanged;
-            accountHeartbeat.Interval = CheckInterval;
-            accountHeartbeat.Tick += async (s, args) => {
-                // checkingSession is shared with VerifyReconnectedSession, so a heartbeat never
-                // overlaps a reconnect check.
-                if (accountBusy || checkingSession) return;
-                checkingSession=true;
-                try { await accountAccess.CheckSession(accountLifetime.Token); }
-                catch (AccountRequestError error) when (error.Status == System.Net.HttpStatusCode.Unauthorized) { LockAccount("用户已停用或登录过期，请重新登录。"); }
-                catch (Exception) { /* A service or network interruption must not remove the local account or tools. */ }
-                finally { checkingSession=false; }
+            shell.RowStyles.Add(new RowStyle(SizeType.Absolute, 100));
+            shell.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            shell.RowStyles.Add(new RowStyle(SizeType.Absolute, 31));
+            Padding = Padding.Empty;
+            shell.Controls.Add(BuildFileBar(), 0, 0);
+            workspace = new TableLayoutPanel
+            {
+                Dock = DockStyle.Fill,
+                ColumnCount = 2,
+                RowCount = 1,
+                Margin = Padding.Empty
             };
-            // Opens a launch image after the window appears; OpenAuthenticatedImage returns at
-            // once when there is none.
-            Shown += async (s, args) => await OpenAuthenticatedImage();
-        }
-        private void OpenSettingsSection(SettingsCategory section) {
-            settingsPage.SelectCategory(section); navigation.Navigate(ToolPage.Settings);
-        }
-        private void UpdateAccountView(string message) {
-            // Called from timer ticks and async continuations that can finish after the form
-            // closes, hence the disposal guard.
-            if (IsDisposed || Disposing) return; settingsPage.ShowAccount(AccountName, message, accountBusy, CanUseTools, !LocalTest && accountAccess.IsAdministrator);
-            settingsPage.SetSelectedUpdateChannel(CurrentUpdateChannel);
-        }
-        /// <summary>
-        /// A relative path with a leading slash replaces any path in the site address and keeps
-        /// only its scheme and host.
-        /// </summary>
-        internal static Uri AccountManagementAddress { get { return new Uri(new Uri(UpdateRelease.DefaultSite), "/admin"); } }
-        private void OpenAccountManagement() {
-            // Only an administrator with unlocked tools and no account operation running can open
-            // the page.
-            if (LocalTest || !CanUseTools || !accountAccess.IsAdministrator || accountBusy) return;
-            try { Process.Start(new ProcessStartInfo { FileName = AccountManagementAddress.AbsoluteUri, UseShellExecute=true }); }
-            catch (Win32Exception) { UpdateAccountView("无法打开浏览器。管理地址：" + AccountManagementAddress); }
-        }
-        /// <summary>
-        /// Cloud values win, local values fill only keys the cloud lacks and only for the same
-        /// owner (case-insensitive), then the pending file removes and overrides. Example: cloud
-        /// {a=1}, local {a=2,b=3}, pending {c=4, remove b} gives {a=1,c=4}.
-        /// </summary>
-        private void LoadCloudProfile() {
-            var profile=accountAccess.Profile; cloudBaseline = profile.settings;
-            bool samePrincipal = string.Equals(settings.Read("account.owner", null), profile.username, StringComparison.OrdinalIgnoreCase);
-            var effective=new Dictionary<string,string>(cloudBaseline, System.StringComparer.OrdinalIgnoreCase);
-            if (samePrincipal) foreach (var stored in settings.CloudSettings()) { if (!effective.ContainsKey(stored.Key)) effective.Add(stored.Key, stored.Value); }
-            // When the stored owner is a different account, its device paths are dropped so the
-            // new user does not inherit them.
-            if (!samePrincipal) settings.ClearDevicePaths();
-            var pending=LoadPendingProfile();
-            if (pending!=null) { foreach (var removal in pending.remove) effective.Remove(removal); foreach (var entry in pending.settings) effective[entry.Key]=entry.Value; }
-            pendingAvatar = pending==null?null:pending.avatar; settings.ApplyCloudSettings(effective); settings.ClearLegacyOwner();
-        }
-        /// <summary>
-        /// Restarting the timer debounces: each change pushes the upload back by a full interval.
-        /// </summary>
-        private void ScheduleAccountSync() { if (LocalTest || !accountAccess.Allowed || accountBusy || IsDisposed || Disposing) return; accountSync.Stop(); accountSync.Start(); }
-        /// <summary>
-        /// The snapshot is taken before the await and becomes the baseline on success, so edits
-        /// made during the upload stay in the next delta. On any failure the whole snapshot and
-        /// avatar go to the pending file.
-        /// </summary>
-        private async Task SaveCloudProfile() {
-            var current=settings.CloudSettings(); var delta=PendingChanges(current);
-            try { await accountAccess.Patch(new Dictionary<string, object> { { "settings", delta.settings }, { "remove", delta.remove }, { "avatar", delta.avatar } }, accountLifetime.Token);
-                cloudBaseline = current; settings.ClearDevicePaths(); settings.Rebind(accountAccess.Profile.username);
-                // An avatar that was sent is no longer pending; one picked during the upload stays.
-                if (pendingAvatar==delta.avatar) pendingAvatar = null;
-                RemoveLegacyPending();
-            }
-            catch (AccountRequestError) { UpdateAccountView("本机偏好已保存；云端将在恢复连接后自动补同步。" + (delta.avatar==null ? "" : "不含新头像。")); SavePendingProfile(current, delta.avatar); legacyPendingLoaded=false; }
-            catch (Exception) { SavePendingProfile(current, delta.avatar); legacyPendingLoaded=false; }
-        }
-        /// <summary>
-        /// Example: baseline {a=1,b=2} and current {a=1,b=5,c=7} give settings {b=5,c=7} and no
-        /// removals; current {a=1} gives removal [b].
-        /// </summary>
-        private CloudDelta PendingChanges(Dictionary<string,string> current) {
-            return new CloudDelta {
-                settings=current.Where(entry=>!cloudBaseline.ContainsKey(entry.Key) || cloudBaseline[entry.Key]!=entry.Value).ToDictionary(entry=>entry.Key, entry=>entry.Value, StringComparer.OrdinalIgnoreCase),
-                remove=cloudBaseline.Keys.Where(key=>!current.ContainsKey(key)).ToArray(), avatar=pendingAvatar
+            workspace.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+            workspace.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+            workspace.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            workspace.Controls.Add(
+                BuildPreview("原图", original, sourceInfo, showEnhanced), 0, 0);
+            workspace.Controls.Add(BuildPreview("输出路径", paths, pathInfo, overlay), 1, 0);
+            // The stage holds both the two-preview workspace and the finished-product view.
+            // finishView starts hidden, and the compare and finish buttons switch between them.
+            Panel stage = new Panel
+            {
+                Dock = DockStyle.Fill,
+                Margin = Padding.Empty
             };
-        }
-        /// <summary>
-        /// The file name uses the first 24 hex characters (12 bytes) of the SHA-256 of the UTF-8
-        /// account name, so each account gets its own pending file beside the settings file without
-        /// its raw name.
-        /// </summary>
-        private string PendingProfilePath() { using (SHA256 hash=SHA256.Create()) { string id=BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(AccountName))).Replace("-","").Substring(0,24); return Path.Combine(Path.GetDirectoryName(settingsPath), "profile-"+id+".pending.json"); } }
-        /// <summary>
-        /// Missing files, files over 180000 bytes, unreadable JSON or a delta without both lists
-        /// are treated as no pending changes; legacyPendingLoaded records whether a usable file was
-        /// read.
-        /// </summary>
-        private CloudDelta LoadPendingProfile() { legacyPendingLoaded=false; try { string path=PendingProfilePath(); if (!File.Exists(path) || new FileInfo(path).Length>180000) return null; var value=new JavaScriptSerializer().Deserialize<CloudDelta>(File.ReadAllText(path)); legacyPendingLoaded=value!=null && value.settings!=null && value.remove!=null; return legacyPendingLoaded ? value : null; } catch (Exception) { return null; } }
-        /// <summary>
-        /// Delete failures are ignored; the file stays and is merged again at the next sign-in.
-        /// </summary>
-        private void SavePendingProfile(Dictionary<string,string> current, string avatar) { try { var delta=PendingChanges(current); delta.settings=current; delta.avatar=avatar; File.WriteAllText(PendingProfilePath(), new JavaScriptSerializer().Serialize(delta)); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
-        private void RemoveLegacyPending() { try { File.Delete(PendingProfilePath()); legacyPendingLoaded=false; } catch (IOException) { } catch (UnauthorizedAccessException) { } }
-        private void AccountNetworkAvailabilityChanged(object sender, NetworkAvailabilityEventArgs args) { QueueReconnect(args.IsAvailable); }
-        private void AccountNetworkAddressChanged(object sender, EventArgs args) { QueueReconnect(System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable()); }
-        /// <summary>
-        /// NetworkChange raises its events off the UI thread, so the work is marshalled with
-        /// BeginInvoke; if the handle is already gone, the InvalidOperationException is ignored.
-        /// </summary>
-        private void QueueReconnect(bool available) {
-            if (!IsHandleCreated || IsDisposed || Disposing) return;
-            try { BeginInvoke((Action)(() => {
-                if (!accountAccess.Allowed) return;
-                connectionGeneration++;
-                SuspendAccountTools(available ? "网络已变化，正在重新校验用户…" : "网络已断开，工作台工具已锁定。");
-                // The reconnect restarts only when the network is reported available; after a
-                // disconnect, tools stay locked until a later change event.
-                accountReconnect.Stop(); if (available) accountReconnect.Start();
-            })); } catch (InvalidOperationException) { }
-        }
-        /// <summary>
-        /// Only an AccountAccessException locks the account; other errors leave the stored session
-        /// in place.
-        /// </summary>
-        private async Task VerifyReconnectedSession() { if (!accountAccess.Allowed) return; checkingSession=true; try { await accountAccess.CheckSession(accountLifetime.Token); } catch (AccountRequestError error) when (error.Status == System.Net.HttpStatusCode.Unauthorized) { LockAccount("用户已停用或登录过期，请重新登录。"); } catch (Exception) { /* The stored session remains authoritative until the service is reachable. */ } finally { checkingSession=false; } }
-        private void LockAccount(string message) {
-            // The session is dropped before the disposal check, so it is cleared even while the
-            // form is closing.
-            accountAccess.Lock();
-            if (IsDisposed || Disposing) return;
-            // Clearing the baseline and pending state keeps the next account from uploading this
-            // account's settings as its own changes.
-            accountHeartbeat.Stop(); accountReconnect.Stop(); accountSync.Stop(); pendingAvatar = null; legacyPendingLoaded = false; cloudBaseline.Clear(); if (!LocalTest) settings.ClearAccountSettings();
-            ApplyProfileWindowSize(); SuspendAccountTools(message); UpdateAccountView(message);
-        }
-        private void SuspendAccountTools(string message) {
-            if (IsDisposed || Disposing) return; onlineConfirmed=false;
-            // Settings is not recorded as the landing page, so unlocking returns to the tool that
-            // was open.
-            if (navigation.Current!=ToolPage.Settings) accountLanding=navigation.Current;
-            // Cancels any batch job and tracing, and drops queued trace work, so nothing keeps
-            // running after tools lock.
-            SetAccountTools(false); batchJob.Cancel(); debounce.Stop(); tracePending=traceReady=false; if (tracing!=null) tracing.Cancel(); UpdateAccountView(message);
-        }
-        private void SetAccountTools(bool allowed) {
-            navigation.SetToolsEnabled(allowed); settingsPage.SetAccountTools(allowed);
-        }
-        /// <summary>
-        /// Returns true to keep the form open. It returns false when signed out, already exiting,
-        /// or when no sync is queued and no upload is running, or when a new upload finishes at
-        /// once. Otherwise it waits for the upload, sends any changes still left, then calls Close
-        /// again, which exitingAfterSync lets through.
-        /// </summary>
-        private bool DelayExitForCloudSettings() {
-            if (exitingAfterSync || !accountAccess.Allowed) return false;
-            if (exitSyncPending) return true;
-            if (!accountSync.Enabled && profileSave.IsCompleted) return false;
-            accountSync.Stop(); if (profileSave.IsCompleted) { profileSave=SaveCloudProfile(); if (profileSave.IsCompleted) return false; }
-            exitSyncPending=true; BeginInvoke((Action)(async () => {
-                try { try { await profileSave; } catch (Exception) { } var remaining=PendingChanges(settings.CloudSettings()); if (remaining.settings.Count!=0 || remaining.remove.Length!=0 || remaining.avatar!=null) await SaveCloudProfile(); }
-                finally { exitSyncPending=false; exitingAfterSync=true; Close(); }
-            }));
-            return true;
-        }
-        private void DisposeAccount() {
-            // NetworkChange events are static, so the handlers must be removed or they would keep
-            // the disposed form reachable.
-            NetworkChange.NetworkAvailabilityChanged -= AccountNetworkAvailabilityChanged;
-            NetworkChange.NetworkAddressChanged -= AccountNetworkAddressChanged;
-            accountReconnect.Dispose(); accountHeartbeat.Dispose(); accountSync.Dispose();
-            // Cancelling before AccountAccess is disposed lets an activation in flight end through
-            // the token.
-            accountLifetime.Cancel();
-            accountAccess.Dispose(); accountLifetime.Dispose();
-        }
-        private readonly Preview original, paths;
-        private readonly Label sourceName, fileInfo, sourceInfo, pathInfo, status;
-        private readonly ThemeCheckBox enhanceDetails;
-        private readonly ComboBox tracePreset;
-        private readonly NumericUpDown width, height;
-        private readonly ThemeCheckBox locked, overlay, showEnhanced;
-        private readonly Button open, fit, compare, finish, export, savePng, copyPrompt, delete, undo;
-        private readonly System.Windows.Forms.Timer debounce;
-        private readonly HashSet<Outline> removed = new HashSet<Outline>();
-        private readonly Stack<Outline> deletionOrder = new Stack<Outline>();
-        private readonly TableLayoutPanel shell, stageContent, workspace;
-        private readonly Control inspector;
-        private readonly FinishPreview finishView;
-        private readonly TableLayoutPanel frame;
-        private readonly ToolNavigation navigation;
-        private readonly SettingsPage settingsPage;
-        private readonly bool launchHidden; private readonly BatchJob batchJob;
-        private readonly BatchToolPage imagesPage, pdfPage;
-        private readonly string settingsPath; private readonly System.Windows.Forms.Timer preferencesTimer;
-        private bool preferencesDirty;
-        private readonly Bitmap brandMark; private readonly WorkbenchSettings settings;
-        private readonly DeviceProfile device;
-        private Raster raster, enhanced;
-        private TraceResult traced, active;
-        private CancellationTokenSource tracing;
-        /// <summary>
-        /// Shared flags for image loading, tracing and export; SuspendAccountTools clears
-        /// tracePending and traceReady when tools lock.
-        /// </summary>
-        private bool loading, tracePending, traceReady, exporting,
-            savingEnhanced, closeWhenSaved, adjustingSize;
-        private bool showingFinish;
-        private string suggestedName;
+            finishView = new FinishPreview { Visible = false };
+            // When the finished-product view completes a save, CompleteSave gets control back.
+            finishView.SaveCompleted += CompleteSave;
+            stage.Controls.Add(workspace);
+            stage.Controls.Add(finishView);
+            inspector = BuildInspector();
+            // The previews take all the width left after the inspector's fixed 267-pixel column.
+            stageContent = new TableLayoutPanel
+            {
+                Dock = DockStyle.Fill,
+                ColumnCount = 2,
+                RowCount = 1,
+                Margin = Padding.Empty
+            };
+            stageContent.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            stageContent.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 267));
+            stageContent.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            stageContent.Controls.Add(stage, 0, 0);
+            stageContent.Controls.Add(inspector, 1, 0);
+            TableLayoutPanel stageFrame = new TableLayoutPanel
+            {
+                Dock = DockStyle.Fill,
+                Margin = new Padding(0, 9, 0, 8),
+                ColumnCount = 1,
+                RowCount = 2
+            };
+            stageFrame.RowStyles.Add(new RowStyle(SizeType.Absolute, 46));
+            stageFrame.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            stageFrame.Controls.Add(BuildViewBar(), 0, 0);
+            stageFrame.Controls.Add(stageContent, 0, 1);
+            shell.Controls.Add(stageFrame, 0, 1);
+            StyleLabel(status, "就绪", Theme.Role.Note);
+            status.Margin = new Padding(2, 1, 0, 0);
+            Panel statusBar = new Panel
+            {
+                Dock = DockStyle.Fill,
+                Padding = new Padding(17, 0, 17, 0),
+                Margin = Padding.Empty,
+                Tag = Theme.Role.Surface
+            };
+            statusBar.Controls.Add(status);
+            shell.Controls.Add(statusBar, 0, 2);
+            settingsPage = new SettingsPage();
+            settingsPage.ShowSelected(settings.Appearance);
+            settingsPage.AppearanceSelected += SaveAppearance;
+            settingsPage.RestoreRequested += RestoreDefaults;
+            ConfigureWindowBehavior();
+            imagesPage = new BatchToolPage(false, batchJob, settings);
+            pdfPage = new BatchToolPage(true, batchJob, settings);
+            // The starting page follows these rules. A path on the command line wins. Otherwise
+            // the last saved tool is used, with Images as the default, and a saved Settings page
+            // is replaced by Images. For example, a saved Settings with no path opens Images.
+            ToolPage saved = settings.ReadEnum("last_tool", ToolPage.Images);
+            ToolPage initial = !string.IsNullOrEmpty(initialPath) ? ToolPage.Lorvofen
+                               : (saved == ToolPage.Settings ? ToolPage.Images : saved);
+            // Unless LocalTest is set or the account is allowed, navigation opens on the Account
+            // page whatever the initial choice was.
+            navigation = new ToolNavigation(imagesPage, pdfPage, shell,
+                settingsPage, LocalTest || accountAccess.Allowed
+                    ? initial
+                    : ToolPage.Settings);
+            // Every page but Settings is remembered as last_tool, matching the start-up rule that
+            // never reopens Settings.
+            navigation.PageChanged += delegate(ToolPage page)
+            {
+                if (page != ToolPage.Settings)
+                {
+                    settings.Set("last_tool", page);
+                }
+            };
+            frame = new TableLayoutPanel
+            {
+                ColumnCount = 1,
+                RowCount = 2,
+                Dock = DockStyle.Fill,
+                Margin = Padding.Empty
+            };
+            frame.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            frame.RowStyles.Add(new RowStyle(SizeType.Absolute, 64));
+            frame.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            frame.Controls.Add(BuildHeader(), 0, 0);
+            frame.Controls.Add(navigation, 0, 1);
+            Controls.Add(frame);
 
-        private readonly WindowHotkey windowHotkey; private readonly StartupRegistration startupRegistration;
-        private readonly System.Windows.Forms.Timer activationTimer;
-        private NotifyIcon trayIcon; private ContextMenuStrip trayMenu; private ShortcutDialog shortcutDialog;
-        private FormWindowState restoreState = FormWindowState.Normal;
-        private bool windowBehaviorReady, exitRequested, handlingUserClose, applyingProfileWindowSize;
-        private readonly System.Windows.Forms.Timer updateTimer;
+            // Items must exist before ConfigureLorvofenPreferences runs, because its restore delegate
+            // sets SelectedIndex, and an index beyond an empty list would throw.
+            tracePreset.Items.AddRange(new object[] { "保留细节", "标准", "轮廓简化" });
+            ConfigureLorvofenPreferences();
+            RefreshDimensions();
+            RefreshImageLayer();
+            UpdateToolVisibility();
+            RefreshActions();
+            Theme.Apply(frame);
+
+            // Changing detail enhancement or the trace preset queues a new trace, which the
+            // debounce timer below releases.
+            enhanceDetails.CheckedChanged += delegate { QueueTrace(); };
+            tracePreset.SelectedIndexChanged += delegate { QueueTrace(); };
+            width.ValueChanged += delegate { RefreshDimensions(); };
+            height.ValueChanged += delegate { RefreshDimensions(); };
+            // While the aspect ratio is locked, Bind does not write the height. Unlocking stores
+            // the current derived height so it becomes the saved manual value.
+            locked.CheckedChanged += delegate
+            {
+                if (!locked.Checked)
+                {
+                    settings.Set("lorvofen.height_mm", height.Value);
+                }
+                RefreshDimensions();
+            };
+            overlay.CheckedChanged += delegate
+            {
+                paths.Overlay = overlay.Checked;
+                paths.Fit(false);
+            };
+            showEnhanced.CheckedChanged += delegate { RefreshImageLayer(); };
+            paths.SelectionChanged += SetSelection;
+            open.Click += delegate { SelectFile(); };
+            compare.Click += delegate
+            {
+                if (showingFinish)
+                {
+                    ReturnToPaths();
+                }
+            };
+            finish.Click += delegate { ToggleFinishedProduct(); };
+            fit.Click += delegate
+            {
+                original.Fit(true);
+                paths.Fit(true);
+            };
+            export.Click += delegate { SaveOutput(); };
+            savePng.Click += delegate { SaveEnhancedImage(); };
+            copyPrompt.Click += delegate { CopyPreprocessPrompt(); };
+            delete.Click += delegate { DeleteSelection(); };
+            undo.Click += delegate { UndoDeletion(); };
+            // Stopping the timer inside its own tick makes it fire once per burst of changes.
+            // traceReady is then set and the queued trace starts.
+            debounce.Tick += delegate
+            {
+                debounce.Stop();
+                traceReady = true;
+                StartQueuedTrace();
+            };
+            EnableDrop(this);
+            EnableDrop(original);
+            EnableDrop(paths);
+            // Each activation rereads the system light or dark setting. It also retries the global
+            // shortcut if window behaviour is configured but the hotkey is not currently
+            // registered.
+            Activated += delegate
+            {
+                RefreshSystemAppearance();
+                if (windowBehaviorReady && !windowHotkey.Registered)
+                {
+                    RegisterPreferredShortcut();
+                }
+            };
+            // SystemEvents is static, so this handler stays attached until it is removed
+            // explicitly.
+            Microsoft.Win32.SystemEvents.UserPreferenceChanged +=
+                SystemPreferenceChanged;
+            // Stop followed by Start restarts the timer interval. A burst of changes is therefore
+            // written by SavePreferences once, after the last change, and each change also
+            // schedules an account sync.
+            settings.Changed += delegate
+            {
+                preferencesDirty = true;
+                preferencesTimer.Stop();
+                preferencesTimer.Start();
+                ScheduleAccountSync();
+            };
+            preferencesTimer.Tick += delegate { SavePreferences(); };
+            // Account setup runs last, with the resolved initial page and path, after all pages
+            // and handlers exist.
+            ConfigureUpdates();
+            ConfigureAccount(initial, initialPath);
+        }
+
         /// <summary>
-        /// Separate from accountLifetime, so update work is cancelled independently of account
-        /// operations.
+        /// Each LORVOFEN preference follows one pattern: RestoreWith registers a delegate that copies
+        /// the stored value into the control, and a change handler writes the control's value back
+        /// with Set. Width and height use Bind, with a guard delegate deciding when writes are
+        /// allowed.
         /// </summary>
-        private readonly CancellationTokenSource updateLifetime = new CancellationTokenSource();
-        private UpdateRelease availableUpdate, stagedUpdate;
-        private bool updateBusy, restartForUpdate;
-        private Version approvedUpdateVersion;
-        private string updatePublicKey, lastUpdateStatus;
+        private void ConfigureLorvofenPreferences()
+        {
+            settings.RestoreWith(delegate
+            {
+                enhanceDetails.Checked = settings.ReadBool(
+                    "lorvofen.enhance_details", true);
+            });
+            enhanceDetails.CheckedChanged += delegate
+            {
+                settings.Set("lorvofen.enhance_details", enhanceDetails.Checked);
+            };
+            // The guards skip writes while adjustingSize is set. Height is also skipped while
+            // locked, because a locked height is derived from the width.
+            settings.Bind("width_mm", width, delegate { return !adjustingSize; });
+            settings.Bind("lorvofen.height_mm", height,
+                          delegate { return !adjustingSize && !locked.Checked; });
+            // presetOrder converts between stored preset numbers and list positions, and it swaps
+            // 0 and 1. For example, stored 0 selects presetOrder[0] = 1, the middle item, and
+            // choosing item 0 stores presetOrder[0] = 1. Because the array is its own inverse, one
+            // table serves both directions.
+            int[] presetOrder = { 1, 0, 2 };
+            settings.RestoreWith(delegate
+            {
+                // The value read must stay within 0..2, since presetOrder has exactly three
+                // entries.
+                tracePreset.SelectedIndex = presetOrder[settings.ReadInt(
+                    "lorvofen.trace_preset", 0, 0, 2)];
+            });
+            tracePreset.SelectedIndexChanged += delegate
+            {
+                // SelectedIndex is -1 when nothing is selected. The guard keeps that value from
+                // indexing presetOrder.
+                if (tracePreset.SelectedIndex >= 0)
+                {
+                    settings.Set("lorvofen.trace_preset",
+                                 presetOrder[tracePreset.SelectedIndex]);
+                }
+            };
+            settings.RestoreWith(delegate
+            {
+                locked.Checked = settings.ReadBool("lorvofen.lock_aspect", true);
+            });
+            locked.CheckedChanged += delegate
+            {
+                settings.Set("lorvofen.lock_aspect", locked.Checked);
+            };
+            settings.RestoreWith(delegate
+            {
+                overlay.Checked = settings.ReadBool("lorvofen.overlay", false);
+            });
+            overlay.CheckedChanged += delegate
+            {
+                settings.Set("lorvofen.overlay", overlay.Checked);
+            };
+            settings.RestoreWith(delegate
+            {
+                showEnhanced.Checked = settings.ReadBool("lorvofen.show_enhanced", true);
+            });
+            showEnhanced.CheckedChanged += delegate
+            {
+                settings.Set("lorvofen.show_enhanced", showEnhanced.Checked);
+            };
+            // The overlay handler that updates paths is attached only later in the constructor, so
+            // the restored checkbox state is copied here directly.
+            paths.Overlay = overlay.Checked;
+        }
+
         /// <summary>
-        /// Returns null while details enhancement is unchecked, even when an enhanced raster
-        /// exists.
+        /// Puts a fixed multi-line instruction text on the clipboard for use in an external AI
+        /// tool, and reports the result in the status line.
         /// </summary>
-        private Raster CurrentEnhancement {
-            get { return enhanceDetails.Checked ? enhanced : null; }
+        private void CopyPreprocessPrompt()
+        {
+            try
+            {
+                Clipboard.SetText(
+                    "你是图像预处理专家，目标是把这张图片处理成适合矢量化、导出PLT切割文件的黑白二值图。"
+                    + "\n"
+                    + "规则：" + "\n"
+                    + "1. 自动识别原图主体图案，所有彩色内容全部转为纯黑/纯白二值图，禁止保留灰度、渐变、半透明、阴影。" + "\n"
+                    + "2. 去除背景杂色、噪点、水印、污渍、毛边、细碎孤立小点；断开的主体线条优先闭合，断线尽量补顺。" + "\n"
+                    + "3. 保持原有图案外形比例、结构不变，不篡改造型；细小但属于图案本身的关键轮廓保留，无关细碎毛刺清除。" + "\n"
+                    + "4. 线条尽量平滑，拐角干净锐利；不要模糊、羽化边缘。" + "\n"
+                    + "5. 输出要求：白底+纯黑色图案，二值黑白，无抗锯齿，分辨率固定500DPI，按图案实际物理尺寸输出，保证固定DPI，不要拉伸变形，方便后续轮廓追踪生成PLT切割路径。" + "\n"
+                    + "6. 如果原图文字是主体，保证文字笔画连续、无断点。");
+                status.Text = "提示词已复制。请在 AI 工具中预处理图片，再导入处理结果。";
+            }
+            catch (Exception exception)
+            {
+                // Clipboard.SetText throws when the clipboard cannot be opened, for example when
+                // another process holds it. The error message is shown instead of crashing.
+                status.Text = "复制失败：" + exception.Message;
+            }
+        }
+
+        /// <summary>
+        /// The header has two columns: a 44-pixel logo sized to its content, and a bold title
+        /// filling the rest with an ellipsis when space is short. It reads brandMark, so it must
+        /// run after the logo is loaded.
+        /// </summary>
+        private Control BuildHeader()
+        {
+            TableLayoutPanel bar = new TableLayoutPanel
+            {
+                Dock = DockStyle.Fill,
+                ColumnCount = 2,
+                RowCount = 1,
+                Padding = new Padding(17, 0, 17, 0),
+                Margin = Padding.Empty,
+                Tag = Theme.Role.Chrome
+            };
+            bar.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            bar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            bar.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+
+            BrandBadge logo = new BrandBadge(brandMark)
+            {
+                Size = new Size(44, 44),
+                Margin = new Padding(0, 0, 13, 0),
+                Anchor = AnchorStyles.Left
+            };
+            Label title = new Label
+            {
+                Text = WorkbenchName,
+                Font = new Font(Font.FontFamily, 16f, FontStyle.Bold),
+                Dock = DockStyle.Fill,
+                Margin = Padding.Empty,
+                TextAlign = ContentAlignment.MiddleLeft,
+                AutoEllipsis = true,
+                Tag = Theme.Role.Heading
+            };
+            bar.Controls.Add(logo, 0, 0);
+            bar.Controls.Add(title, 1, 0);
+            return bar;
+        }
+
+        /// <summary>
+        /// The file bar has two rows. A 40-pixel top line carries the usage hint and the prompt
+        /// button. The second row shows the file name and details on the left and the open, save
+        /// and export buttons on the right.
+        /// </summary>
+        private Control BuildFileBar()
+        {
+            TableLayoutPanel bar = new TableLayoutPanel();
+            bar.Dock = DockStyle.Fill;
+            bar.ColumnCount = 2;
+            bar.RowCount = 2;
+            bar.Tag = Theme.Role.Surface;
+            bar.Margin = Padding.Empty;
+            bar.Padding = new Padding(18, 3, 17, 3);
+            bar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            bar.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            bar.RowStyles.Add(new RowStyle(SizeType.Absolute, 40));
+            bar.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+
+            TableLayoutPanel topLine = new TableLayoutPanel
+            {
+                Dock = DockStyle.Fill,
+                ColumnCount = 2,
+                RowCount = 1,
+                Margin = Padding.Empty
+            };
+            topLine.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            topLine.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            Label usage = new Label
+            {
+                Text = "使用方法：原图  →  AI预处理  →  导入图片  →  导出PLT",
+                Dock = DockStyle.Fill,
+                TextAlign = ContentAlignment.MiddleLeft,
+                Margin = Padding.Empty,
+                Tag = Theme.Role.Note
+            };
+            topLine.Controls.Add(usage, 0, 0);
+            copyPrompt.Margin = new Padding(4, 1, 0, 1);
+            topLine.Controls.Add(copyPrompt, 1, 0);
+            bar.Controls.Add(topLine, 0, 0);
+            // The top line spans both columns, so the hint gets the full width above the file
+            // details and buttons.
+            bar.SetColumnSpan(topLine, 2);
+
+            Panel fileText = new Panel
+            {
+                Dock = DockStyle.Fill,
+                Margin = Padding.Empty
+            };
+            StyleLabel(sourceName, "尚未打开图片");
+            sourceName.Font = new Font(Font.FontFamily, 10f, FontStyle.Bold);
+            sourceName.Dock = DockStyle.Top;
+            sourceName.Height = 24;
+            StyleLabel(fileInfo, "PNG / JPG", Theme.Role.Note);
+            fileInfo.Dock = DockStyle.Top;
+            fileInfo.Height = 21;
+            // With top docking, the control added last is docked first. sourceName therefore
+            // appears above fileInfo even though it is added second.
+            fileText.Controls.Add(fileInfo);
+            fileText.Controls.Add(sourceName);
+            bar.Controls.Add(fileText, 0, 1);
+
+            FlowLayoutPanel actions = new FlowLayoutPanel();
+            actions.AutoSize = true;
+            actions.WrapContents = false;
+            actions.Anchor = AnchorStyles.Right;
+            actions.Margin = Padding.Empty;
+            export.Margin = new Padding(0, 3, 0, 3);
+            actions.Controls.AddRange(new Control[] { open, savePng, export });
+            bar.Controls.Add(actions, 1, 1);
+            // This later assignment replaces the Right-only anchor set above, so the button row
+            // stays at the top right of its cell.
+            actions.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            return bar;
         }
     }
 }
