@@ -8,7 +8,6 @@
  */
 using System;
 using System.Drawing;
-using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Windows.Forms;

@@ -7,7 +7,7 @@
  * BatchResultsPage. The running, replacing and loadingInputs flags gate every control through
  * RefreshButtons, and the settings object restores and saves most field values.
  */
-using System; using System.Collections.Generic; using System.Diagnostics; using System.Drawing; using System.Globalization; using System.IO; using System.Linq; using System.Text; using System.Threading.Tasks; using System.Windows.Forms;
+using System; using System.Collections.Generic; using System.Diagnostics; using System.Drawing; using System.Globalization; using System.IO; using System.Linq; using System.Threading.Tasks; using System.Windows.Forms;
  namespace BriveNix;
  /// <summary>
  /// One instance serves either the image tools or the PDF tools, fixed by the constructor's `pdf`

@@ -5,8 +5,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Net.Http;
-using System.Windows.Forms;
 
 namespace BriveNix {
     // The INI supplies HPGL placement and origin calibration.

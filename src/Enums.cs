@@ -3,17 +3,6 @@
  * pages, its window behaviour and its icons. All are plain enums with implicit numbering from
  * zero, so inserting or reordering members changes the integer that every later member stands for.
  */
-using System;
-using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Drawing.Text;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices.WindowsRuntime;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace BriveNix {
   internal enum Appearance {

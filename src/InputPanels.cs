@@ -7,9 +7,6 @@
  */
 using System;
 using System.Drawing;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
 using System.Windows.Forms;
 
 namespace BriveNix {

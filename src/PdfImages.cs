@@ -6,7 +6,6 @@
  * inside each blocking WinRT wait. Cancelling ends the batch and keeps partial results.
  */
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;

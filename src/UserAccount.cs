@@ -9,9 +9,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.IO;
-using System.Net.Http;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 

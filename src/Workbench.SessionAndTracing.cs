@@ -9,13 +9,11 @@
  */
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Net;
-using System.Net.Http;
 
 namespace BriveNix {
     sealed partial class Workbench : Form {

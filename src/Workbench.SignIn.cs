@@ -9,11 +9,8 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
 using System.Net;
-using System.Net.Http;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace BriveNix

@@ -6,12 +6,7 @@
  */
 using System;
 using System.IO;
-using System.IO.Pipes;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 
 namespace BriveNix {
 internal sealed partial class Workbench {
