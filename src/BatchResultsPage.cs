@@ -77,7 +77,7 @@ internal sealed class BatchResultsPage : UserControl {
 			// Saving appears only when the output is smaller: Before 2000 and After 500 gives 1 −
 			// 0.25 = 0.75, shown as 75.0% in P1 format. An equal or larger output, or an unknown
 			// Before, adds nothing.
-			var size=Bytes(item.After.Length);if(!item.OutputSize.IsEmpty)size+="  ·  "+Pixels(item.OutputSize);if(item.Before!=null&&item.Before.Length>item.After.Length)size+="  ·  减少 "+(1-(double)item.After.Length/(double)item.Before.Length).ToString("P1");
+			var size=Bytes(item.After.Length);if(!item.OutputSize.IsEmpty)size+="  ·  "+Pixels(item.OutputSize);if(item.Before!=null&&item.Before.Length>item.After.Length)size+="  ·  减少 "+(1-(double)item.After.Length/item.Before.Length).ToString("P1");
 			text+=Environment.NewLine+size;
 		}return text;
 	}

@@ -99,9 +99,9 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
  /// </summary>
  bool imageMark;readonly Button[] markTypes={Theme.Button("文本水印",true),Theme.Button("图片水印",false)};readonly TextBox markText=new TextBox{MaxLength=80};
  readonly Button chooseMark=Theme.Button("选择水印图片",false);readonly MarkColorButton markSwatch=new MarkColorButton();
- readonly Button sampleMarkColor=Theme.Button("取色",false);readonly NumericUpDown markFont=Theme.Number(1,1000,24,0);readonly NumericUpDown markMargin=Theme.Number(0,5000,10,0);
- readonly NumericUpDown markAngle=Theme.Number(-180,180,0,0),markOpacity=Theme.Number(0,100,50,0);readonly WatermarkAngleDial angleDial=new WatermarkAngleDial{Tag=Theme.Role.Surface};
- readonly ThemeSlider opacitySlider=new ThemeSlider(50,0,100){Tag=Theme.Role.Surface};readonly ThemeCheckBox tileMark=new ThemeCheckBox("平铺水印"){Tag=Theme.Role.Surface};
+ readonly Button sampleMarkColor=Theme.Button("取色",false);readonly NumericUpDown markFont=Theme.Number(1,WatermarkOptions.MaxFontSize,WatermarkOptions.DefaultFontSize,0);readonly NumericUpDown markMargin=Theme.Number(0,WatermarkOptions.MaxMargin,WatermarkOptions.DefaultMargin,0);
+ readonly NumericUpDown markAngle=Theme.Number(-180,180,0,0),markOpacity=Theme.Number(0,100,WatermarkOptions.DefaultOpacity,0);readonly WatermarkAngleDial angleDial=new WatermarkAngleDial{Tag=Theme.Role.Surface};
+ readonly ThemeSlider opacitySlider=new ThemeSlider(WatermarkOptions.DefaultOpacity,0,100){Tag=Theme.Role.Surface};readonly ThemeCheckBox tileMark=new ThemeCheckBox("平铺水印"){Tag=Theme.Role.Surface};
  /// <summary>
  /// markPositions is filled in the same order as the static MarkPositions array, so index i in one
  /// matches index i in the other.

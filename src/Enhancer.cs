@@ -20,7 +20,7 @@ namespace BriveNix {
         // Example: a 1000×800 snapshot with factor 4 is limited by sqrt(5,000,000 / 800,000) =
         // 2.5, giving 2500×2000. The Max with 1 means an image already past the limits is never
         // shrunk.
-        var scale = Math.Min((double)factor, Math.Sqrt(MaxPixels / ((double)snapshot.Width * snapshot.Height)));
+        var scale = Math.Min(factor, Math.Sqrt(MaxPixels / ((double)snapshot.Width * snapshot.Height)));
         scale = Math.Max(1, Math.Min(scale, MaxSide / (double)Math.Max(snapshot.Width, snapshot.Height)));
         var size = new Size((int)Math.Floor(snapshot.Width * scale), (int)Math.Floor(snapshot.Height * scale));
         token.ThrowIfCancellationRequested();

@@ -253,7 +253,7 @@ namespace BriveNix
         /// Same value as ImageResize.MaxSide, so any side Resolve accepts also passes
         /// CheckDimensions.
         /// </summary>
-        private const int SideLimit = 16000;
+        private const int SideLimit = ImageResize.MaxSide;
         private static readonly ImageCodecInfo JpegCodec = ImageCodecInfo.GetImageEncoders()
             .First(c => c.FormatID == ImageFormat.Jpeg.Guid);
 
@@ -471,7 +471,7 @@ namespace BriveNix
         /// Overload for callers that need only the pixels, such as the watermark picture and
         /// Combine.
         /// </summary>
-        internal static Bitmap Load(string path) { ImageOutput unused; return Load(path, out unused); }
+        internal static Bitmap Load(string path) { return Load(path, out _); }
 
         /// <summary>
         /// Checks the decoded format and dimensions before any pixel work, then reports the source
@@ -680,7 +680,7 @@ namespace BriveNix
         {
             using (var parameters = new EncoderParameters(1))
             {
-                parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
+                parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
                 flat.Save(stream, JpegCodec, parameters);
             }
         }

@@ -66,7 +66,7 @@ namespace BriveNix
                 if (logo == null)
                 {
                     using (var family = new FontFamily("Microsoft YaHei UI"))
-                        textPath.AddString(options.Text, family, 1, (float)options.FontSize, PointF.Empty, StringFormat.GenericTypographic);
+                        textPath.AddString(options.Text, family, 1, options.FontSize, PointF.Empty, StringFormat.GenericTypographic);
                     bounds = textPath.GetBounds();
                     if (bounds.Width <= 0 || bounds.Height <= 0) return null;
                     ink = 1;
@@ -107,7 +107,7 @@ namespace BriveNix
                         // reverse order: centred on the origin, scaled, rotated, then moved to the
                         // stamp centre.
                         graphics.TranslateTransform(stampWidth / 2f, stampHeight / 2f);
-                        graphics.RotateTransform((float)options.Angle);
+                        graphics.RotateTransform(options.Angle);
                         graphics.ScaleTransform(ink, ink);
                         graphics.TranslateTransform(-bounds.X - bounds.Width / 2, -bounds.Y - bounds.Height / 2);
                         if (logo == null)

@@ -141,7 +141,7 @@ namespace BriveNix
                 Margin = Padding.Empty
             };
             stageContent.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            stageContent.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 267));
+            stageContent.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, SidebarWidth));
             stageContent.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             stageContent.Controls.Add(stage, 0, 0);
             stageContent.Controls.Add(inspector, 1, 0);
