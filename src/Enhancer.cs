@@ -28,12 +28,12 @@ namespace BriveNix {
         if (softness == 0) {
             enlarged = Raster.Resample(snapshot, size, PixelFormat.Format32bppArgb);
         } else {
-            using (var palette = Raster.Resample(snapshot, size, PixelFormat.Format32bppPArgb)) {
+            using (var premultiplied = Raster.Resample(snapshot, size, PixelFormat.Format32bppPArgb)) {
                 // The blur reach grows with the enlargement: scale 2.5 gives 1, and scale 6 gives
                 // 2.
                 int step = Math.Max(1, (int)Math.Round(scale * 0.35));
-                Soften(palette, step, softness, token);
-                enlarged = Raster.Resample(palette, size, PixelFormat.Format32bppArgb);
+                Soften(premultiplied, step, softness, token);
+                enlarged = Raster.Resample(premultiplied, size, PixelFormat.Format32bppArgb);
             }
         }
         // If cancellation hits here or the Raster constructor throws, the enlarged bitmap is

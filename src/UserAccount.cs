@@ -46,8 +46,8 @@ namespace BriveNix {
             var cancel = Theme.Button("取消", false, 104, false);
             // Only a WorkspaceActionButton gets the solid primary look, and the refresh afterwards
             // makes the change visible.
-            var blueActivate = activate as WorkspaceActionButton;
-            if (blueActivate != null) blueActivate.SolidPrimary = true;
+            var primaryActivate = activate as WorkspaceActionButton;
+            if (primaryActivate != null) primaryActivate.SolidPrimary = true;
             Theme.RefreshButton(activate);
             cancel.DialogResult = DialogResult.Cancel;
             activate.Click += delegate {

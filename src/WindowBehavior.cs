@@ -362,10 +362,10 @@ namespace BriveNix
             if (Registered && window == owner && shortcut == next) return true;
             // Use a distinct pending id so an unsupported or already-owned chord
             // cannot remove the user's existing shortcut.
-            int next_id = id == 1 ? 2 : 1;
-            if (!RegisterHotKey(owner, next_id, WakeShortcut.Modifiers(next), (uint)next & 0xffff)) return false;
+            int nextId = id == 1 ? 2 : 1;
+            if (!RegisterHotKey(owner, nextId, WakeShortcut.Modifiers(next), (uint)next & 0xffff)) return false;
             Dispose();
-            window = owner; id = next_id; shortcut = next;
+            window = owner; id = nextId; shortcut = next;
             return true;
         }
 

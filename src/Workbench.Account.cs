@@ -171,7 +171,7 @@ namespace BriveNix {
         /// </summary>
         private void LoadCloudProfile() {
             var profile=accountAccess.Profile; cloudBaseline = profile.settings;
-            bool samePrincipal = string.Equals(settings.Read("account.owner", null), profile.username, StringComparison.OrdinalIgnoreCase);
+            bool samePrincipal = string.Equals(settings.Read(WorkbenchSettings.OwnerKey, null), profile.username, StringComparison.OrdinalIgnoreCase);
             var effective=new Dictionary<string,string>(cloudBaseline, System.StringComparer.OrdinalIgnoreCase);
             if (samePrincipal) foreach (var stored in settings.CloudSettings()) { if (!effective.ContainsKey(stored.Key)) effective.Add(stored.Key, stored.Value); }
             // When the stored owner is a different account, its device paths are dropped so the
