@@ -24,7 +24,7 @@ public static string Create(TraceResult result, HashSet<Outline> removed, double
         double originX = device.OffsetX * device.Units;
         double originY = device.OffsetY * device.Units;
         // Ordering by absolute area sends smaller outlines to the plotter before larger ones.
-        foreach (var path in result.Outlines.OrderBy(path => Math.Abs(path.Area2))) {
+        foreach (var path in result.Outlines.OrderBy(path => Math.Abs(path.TwiceArea))) {
             if (removed.Contains(path)) continue;
             var points = new List<Point>();
             foreach (var point in path.Points) {

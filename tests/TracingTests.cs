@@ -28,7 +28,7 @@ namespace BriveNix.Tests
             {
                 TraceResult result = Tracer.Find(raster, Workbench.DefaultThreshold, false, 2, 0.7, CancellationToken.None);
                 Assert.Equal(2, result.Outlines.Count);
-                Assert.Equal(new[] { 200L, 600L }, result.Outlines.Select(o => o.Area2).OrderBy(a => a));
+                Assert.Equal(new[] { 200L, 600L }, result.Outlines.Select(o => o.TwiceArea).OrderBy(a => a));
                 Assert.Equal(Rectangle.FromLTRB(5, 5, 50, 25), result.Bounds);
             }
         }
@@ -45,7 +45,7 @@ namespace BriveNix.Tests
                 {
                     TraceResult traced = Tracer.Find(raster, Workbench.DefaultThreshold, false, 2, 0.7, CancellationToken.None);
                     // As the page does once the small square is removed in the preview.
-                    var kept = new TraceResult(traced.Outlines.Where(o => o.Area2 == 600).ToList());
+                    var kept = new TraceResult(traced.Outlines.Where(o => o.TwiceArea == 600).ToList());
                     PlotWriter.Save(kept, 20, 15, false, false, output);
                 }
                 string[] commands = File.ReadAllText(output).Split(new[] { ";\r\n" }, StringSplitOptions.RemoveEmptyEntries);
