@@ -47,12 +47,12 @@ namespace BriveNix
             {
                 using (var memory = new MemoryStream())
                 {
-                    // The palette form is used whenever the image has few enough colours.
-                    if (!IndexedBitmap.TryWrite(bitmap, memory, token)) { memory.SetLength(0); LosslessPng.Write(bitmap, memory, token); }
-                    if (format == ImageOutput.Png) return memory.ToArray();
+                    // A PNG stays a PNG, in the palette form whenever it has few enough colours.
+                    if (format == ImageOutput.Png) LosslessPng.Write(bitmap, memory, token);
+                    // A BMP stays a BMP: 8-bit when it has few enough opaque colours, else flattened onto white.
+                    else if (!IndexedBitmap.TryWrite(bitmap, memory, token)) ImageTools.Save(bitmap, memory, ImageOutput.Bmp, options.Quality, token);
+                    return memory.ToArray();
                 }
-                // A BMP stays a BMP; only its flattening onto white is applied.
-                using (var memory = new MemoryStream()) { ImageTools.Save(bitmap, memory, ImageOutput.Bmp, options.Quality, token); return memory.ToArray(); }
             }
             using (var flat = ImageTools.Flatten(bitmap))
             {

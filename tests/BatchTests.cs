@@ -63,7 +63,7 @@ namespace BriveNix.Tests
             var resized = Run(files, new ImageOptions { Operation = ImageOperation.Resize, Resize = resize });
             Assert.All(resized.Items, item => { using (var image = ImageTools.Load(item.Destination)) Assert.Equal(new Size(20, 20), image.Size); });
             var compressed = Run(files, new ImageOptions { Operation = ImageOperation.Compress, Quality = 60 });
-            Assert.All(compressed.Items, item => Assert.NotEqual(BatchPlace.Failed, item.Place));
+            Assert.All(compressed.Items, item => Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(item.Destination).Take(4)));
             var marked = Run(files, new ImageOptions { Operation = ImageOperation.Watermark, Watermark = new WatermarkOptions { ImagePath = files[1], Opacity = 100 } });
             Assert.True(2 == marked.Files, string.Join("; ", marked.Errors));
             using (var before = ImageTools.Load(files[0]))
